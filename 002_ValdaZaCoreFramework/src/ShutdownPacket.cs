@@ -1,4 +1,3 @@
-using LITJson;
 using System;
 
 namespace ValdaZa.Core.Framework

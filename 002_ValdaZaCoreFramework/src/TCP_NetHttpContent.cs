@@ -510,7 +510,7 @@ namespace ValdaZa.Core.Framework
             switch (vResult)
             {
                 case NET_PROCESS_RESULT.INVALID:
-                    this.AppConfig.Trace(
+                    AppConfig.Trace(
                         ECUtil.FormatString("== [{0}] [{1}:{2}] Invalid syntax or command order was detected. [{3}]",
                         GetClassID(), this.EndPoint.Host, this.EndPoint.Port, packet));
                     HttpStatus((int)HttpStatusCode.BadRequest, "Bad request or invalid arguments.");
@@ -518,7 +518,7 @@ namespace ValdaZa.Core.Framework
                 case NET_PROCESS_RESULT.OK:
                     return true;
                 default:
-                    this.AppConfig.Trace(
+                    AppConfig.Trace(
                         ECUtil.FormatString("== [{0}] [{1}:{2}] Unknown command was detected. [{3}]",
                         GetClassID(), this.EndPoint.Host, this.EndPoint.Port, packet));
                     HttpStatus((int)HttpStatusCode.NotFound, "Url does not exists.");
@@ -632,9 +632,9 @@ namespace ValdaZa.Core.Framework
                     }
 
                     if (Response.Headers.ConnectionClose == true)
-                        base.Send(ShutdownPacket.Default);
+                        base.Send(TCP_ShutdownPacket.Default);
                     else
-                        base.Send(ResumePacket.Default);
+                        base.Send(TCP_ResumePacket.Default);
                 }
                 else
                 {

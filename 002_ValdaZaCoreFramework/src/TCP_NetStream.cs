@@ -67,7 +67,7 @@ namespace ValdaZa.Core.Framework
 
 			if (bufferSize > 0) _netStream = new BufferedStream(_netStream, bufferSize);
 
-			if (_settings.SslMode != SslMode.None)
+			if (_settings.SslMode != TCP_SslMode.None)
 			{
 				if (!manualSwitchToSecureStream)
 				{
