@@ -1,5 +1,4 @@
 using ValdaZa.Core.Framework;
-using ValdaZa.Core.Framework.Net;
 using System.Security.Principal;
 using System.Windows.Forms;
 

@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.Net.Sockets;
 using ValdaZa.Core.Framework;
-using ValdaZa.Core.Framework.Net;
 
 namespace ValdaZa.Core.Remote
 {
