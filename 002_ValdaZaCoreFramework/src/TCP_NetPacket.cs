@@ -154,8 +154,8 @@ namespace ValdaZa.Core.Framework
 
         public static TCP_NetPacket operator <(TCP_NetPacket packet, object value)
         {
-            // Values of other types are written without escaping.
-            packet.Write(value.vSafe());
+            // Values of other types, and strings passed as objects, are escaped like strings.
+            packet.Write(packet.Type != ENUM_NETPACKET_TYPE.TEXT ? value.vSafe() : TCP_NetPacket.Escape(value.vSafe()));
             return packet;
         }
 
@@ -229,7 +229,8 @@ namespace ValdaZa.Core.Framework
         #endregion
 
         #region Constants
-        public static TCP_NetPacket OK = TCP_NetPacket.Create(Encoding.UTF8.GetBytes("OK\r\n"), ENUM_NETPACKET_TYPE.TEXT);
+        // A new packet each time: a sent packet is disposed and cannot be sent again.
+        public static TCP_NetPacket OK { get { return TCP_NetPacket.Create(Encoding.UTF8.GetBytes("OK\r\n"), ENUM_NETPACKET_TYPE.TEXT); } }
         #endregion
 
         #region Static Properties
