@@ -130,8 +130,8 @@ namespace ValdaZa.Core.Framework
             var client = new TClient();
             client.Settings = settings;
             client.EventCallback = this.OnNetworkEventCallback;
+            this._connectorList.Add(client); // before the connect: a refusal may call back at once and must find it
             client.Connect();
-            this._connectorList.Add(client);
 
             return client;
         }

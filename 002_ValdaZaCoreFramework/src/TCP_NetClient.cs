@@ -110,6 +110,10 @@ namespace ValdaZa.Core.Framework
         /// </summary>
         private int _tryConnectCount = 0; //Connect 시도 count
         /// <summary>
+        /// The task of the last packet handed to a task; the next packet's task runs after it.
+        /// </summary>
+        private Task _processTask = Task.FromResult(0);
+        /// <summary>
         /// 할당된 Driver Dispose
         /// </summary>
         protected override void Dispose(bool bManaged)
@@ -528,10 +532,11 @@ namespace ValdaZa.Core.Framework
                         return NET_PROCESS_RESULT.ERROR; // 치명적 오류
 
                     // Packets with HasNextReadBlock are always handled inline, before the next
-                    // read. Others are handled on a task that disposes the client on failure.
+                    // read. Others are handled on tasks, one after another in arrival order, that
+                    // dispose the client on failure.
                     if (UseTask && !packet.HasNextReadBlock) // 후처리 전용 Thread에서 Raise. 다수의 패킷이 순차적으로 들어온 경우에 Seq 보장을 위해 Task.Factory 작업
                     {
-                        Task.Factory.StartNew(state =>
+                        _processTask = _processTask.ContinueWith((previous, state) =>
                         {
                             var tuple = (Tuple<TCP_NetClient, TCP_NetPacket>)state;
                             var client = tuple.Item1;

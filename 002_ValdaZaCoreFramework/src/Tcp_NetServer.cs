@@ -212,9 +212,8 @@ namespace ValdaZa.Core.Framework
 			var client = new TClient();
 				client.Settings = settings;
 				client.EventCallback = OnNetworkEventCallback;
+			_connectorList.Add(client);	// before the connect: a refusal may call back at once and must find it
 				client.Connect();		// connect by async
-
-			_connectorList.Add(client);
 			return client;
 		}
 
