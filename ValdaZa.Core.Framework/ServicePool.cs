@@ -99,12 +99,15 @@ namespace ValdaZa.Core.Framework
         }
 
         /// <summary>
-        /// An entry that had exceptions or expired is closed; any other goes back idle.
+        /// An entry that had exceptions or expired is closed; any other goes back idle. Releasing
+        /// an idle entry again does nothing (a client may dispose its driver twice).
         /// </summary>
         public void ReleaseEntry(T entry)
         {
             lock (_syncRoot)
             {
+                if (_idle.Contains(entry))
+                    return;
                 _lastAccessAtTimestamp = Stopwatch.GetTimestamp();
                 if (entry.HadExceptions || entry.IsLifeTimeExpired())
                     CloseEntry(entry);
