@@ -7,7 +7,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
-using System.Web;
 
 namespace ValdaZa.Core.Framework
 {
@@ -219,11 +218,19 @@ namespace ValdaZa.Core.Framework
             return value.StartsWith(start.ToString()) ? value : start + value;
         }
 
-        public static string vDecodeURL(this string value) { return HttpUtility.UrlDecode(value.vSafe()); }
+        // Not through System.Web's HttpUtility: under Mono, in an AppDomain other than the first,
+        // it swaps the configuration system and appSettings then read empty.
+        public static string vDecodeURL(this string value) { return Uri.UnescapeDataString(value.vSafe().Replace('+', ' ')); }
 
         public static NameValueCollection vParseQueryString(this string query)
         {
-            return HttpUtility.ParseQueryString(query.vSafe().TrimStart('?'));
+            var values = new NameValueCollection();
+            foreach (var pair in query.vSafe().TrimStart('?').Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var nameValue = pair.vSplitOnFirst('=');
+                values.Add(nameValue[0].vDecodeURL(), nameValue.Length > 1 ? nameValue[1].vDecodeURL() : string.Empty);
+            }
+            return values;
         }
 
         public static byte[] vToByteArray(this string value) { return Encoding.UTF8.GetBytes(value.vSafe()); }

@@ -190,6 +190,35 @@ namespace ValdaZa.Core.Tests
         }
 
         [Fact]
+        public void AThrowingHttpHandlerAnswers500AndLogsTheRequestWithCredentialsMasked()
+        {
+            Config(@"<logger name='list' type='ValdaZa.Core.Tests.ListLogger, ValdaZa.Core.Tests' /><root><logger-ref name='list' /></root>");
+            var server = new WebServer();
+            int port = NetServerTests.FreePort();
+            server.Listen(port);
+            try
+            {
+                using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", port))
+                {
+                    var request = System.Text.Encoding.ASCII.GetBytes("GET /throw?q=1 HTTP/1.1\r\nHost: x\r\nAuthorization: Basic c2VjcmV0\r\n\r\n");
+                    client.GetStream().Write(request, 0, request.Length);
+                    Assert.Equal(500, HttpServerTests.Read(client.GetStream()).Status);
+                }
+            }
+            finally
+            {
+                server.OnStop();
+            }
+
+            var entry = ListLogger.Entries.Single(e => e.StartsWith("File "));
+            Assert.Contains("handler failed", entry);
+            Assert.Contains("HTTP_REQUEST: GET /throw?q=1 HTTP/1.1", entry);
+            Assert.Contains("q: 1", entry);
+            Assert.Contains("Authorization: ***", entry);
+            Assert.DoesNotContain("c2VjcmV0", entry);
+        }
+
+        [Fact]
         public void Log4NetFactoryHandsEntriesToLog4NetAtItsLevels()
         {
             Directory.CreateDirectory(_dir);

@@ -14,7 +14,7 @@ namespace ValdaZa.Core.Tests
 {
     public class LineServer : TCP_NetServer
     {
-        public readonly ConcurrentQueue<string> Events = new ConcurrentQueue<string>();
+        public readonly ConcurrentQueue<string> Seen = new ConcurrentQueue<string>();
 
         public TCP_NetListener Listen(int port, Action<TCP_NetListener> init = null) { return AddAcceptor("LINE", port, init); }
         public T Connect<T>(TCP_ConnectionSetting settings) where T : TCP_NetClient, new() { return AddConnector<T>(settings); }
@@ -24,9 +24,9 @@ namespace ValdaZa.Core.Tests
         public LineClient Accepted;
 
         protected override TCP_NetClient OnAccept(TCP_NetListener acceptor, TCP_EndPoint endPoint) { return Accepted = new LineClient(); }
-        protected override void OnConnect(TCP_NetClient client) { Events.Enqueue("connect"); }
-        protected override void OnDisconnect(TCP_NetClient client) { Events.Enqueue("disconnect"); }
-        protected override void OnException(TCP_NetClient client, Exception ex) { Events.Enqueue("exception " + ex.Message); }
+        protected override void OnConnect(TCP_NetClient client) { Seen.Enqueue("connect"); }
+        protected override void OnDisconnect(TCP_NetClient client) { Seen.Enqueue("disconnect"); }
+        protected override void OnException(TCP_NetClient client, Exception ex) { Seen.Enqueue("exception " + ex.Message); }
     }
 
     /// <summary>ECHO a b answers ECHO a b; BIG n answers n bytes and a line; FILE path sends the file; BYE closes gracefully; FAIL is refused.</summary>
@@ -171,23 +171,23 @@ namespace ValdaZa.Core.Tests
             var settings = new TCP_ConnectionSetting("Host=127.0.0.1;Port=" + _port);
             var connector = _server.Connect<LineClient>(settings);
             Thread.Sleep(1000);
-            Assert.Empty(_server.Events);
+            Assert.Empty(_server.Seen);
 
             var listener = _server.Listen(_port);
-            Ui.WaitUntil(() => _server.Events.Contains("connect"), "the retried connection", 12);
+            Ui.WaitUntil(() => _server.Seen.Contains("connect"), "the retried connection", 12);
             Assert.True(connector.IsAvailable);
 
             connector.Send(TCP_NetPacket.Create("HELLO") < "from-connector" < new EndOfPacket(null));
             Ui.WaitUntil(() => LineClient.Received.Contains("HELLO from-connector"), "the connector's packet");
 
             connector.Close();
-            Ui.WaitUntil(() => _server.Events.Contains("disconnect"), "the disconnect");
-            Ui.WaitUntil(() => _server.Events.Count(e => e == "connect") == 2, "the reconnect after a drop", 12);
+            Ui.WaitUntil(() => _server.Seen.Contains("disconnect"), "the disconnect");
+            Ui.WaitUntil(() => _server.Seen.Count(e => e == "connect") == 2, "the reconnect after a drop", 12);
 
             _server.Remove(connector);
             connector.Close();
             Thread.Sleep(6000);
-            Assert.Equal(2, _server.Events.Count(e => e == "connect"));
+            Assert.Equal(2, _server.Seen.Count(e => e == "connect"));
         }
 
         [Fact]
@@ -200,7 +200,7 @@ namespace ValdaZa.Core.Tests
                 acceptor.Settings.CertificatePassword = "test";
             });
             var connector = _server.Connect<LineClient>(new TCP_ConnectionSetting("Host=127.0.0.1;SslMode=2;Port=" + _port));
-            Ui.WaitUntil(() => _server.Events.Contains("connect"), "the TLS connection");
+            Ui.WaitUntil(() => _server.Seen.Contains("connect"), "the TLS connection");
             Assert.True(connector.IsSecured);
             Ui.WaitUntil(() => _server.Accepted != null && _server.Accepted.IsSecured, "the server side secured");
             // Data is not sent here: Mono's SslStream holds a write while a read is pending.
