@@ -109,8 +109,9 @@ namespace ValdaZa.Core.Tests
                 var body = content == null ? new byte[0] : content.ReadAsByteArrayAsync().Result;
                 if (content != null)
                     headers += "Content-Type: " + content.Headers.ContentType + "\r\n";
-                Write(client, method + " " + path + " HTTP/1.1\r\nHost: localhost\r\n" + headers + "Content-Length: " + body.Length + "\r\n\r\n");
-                client.GetStream().Write(body, 0, body.Length);
+                var head = Encoding.UTF8.GetBytes(method + " " + path + " HTTP/1.1\r\nHost: localhost\r\n" + headers + "Content-Length: " + body.Length + "\r\n\r\n");
+                var request = head.Concat(body).ToArray();
+                client.GetStream().Write(request, 0, request.Length);
                 return Read(client.GetStream());
             }
         }
