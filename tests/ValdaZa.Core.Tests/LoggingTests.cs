@@ -166,6 +166,8 @@ namespace ValdaZa.Core.Tests
         {
             Config(@"<logger name='rolling'><param name='file' value='DIR/date.log' /><param name='datePattern' value='yyyyMMddHHmmss' /></logger>
   <root><logger-ref name='rolling' /></root>");
+            while (DateTime.Now.Millisecond > 500)
+                Thread.Sleep(10);
             LogManager.Write("before");
             LogManager.Write("same second");
             Thread.Sleep(1100);
