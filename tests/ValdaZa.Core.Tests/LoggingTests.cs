@@ -221,6 +221,27 @@ namespace ValdaZa.Core.Tests
         }
 
         [Fact]
+        public void AFailingConnectIsLoggedOnlyEveryTenthAttempt()
+        {
+            Config(@"<logger name='list' type='ValdaZa.Core.Tests.ListLogger, ValdaZa.Core.Tests' /><root><logger-ref name='list' /></root>");
+            var failures = 0;
+            var client = new LineClient
+            {
+                Settings = new TCP_ConnectionSetting("Host=127.0.0.1;Port=" + NetServerTests.FreePort()),
+                EventCallback = (c, reason, state) => { if (reason == NET_EVENT_REASON.ECONNECT) Interlocked.Increment(ref failures); },
+            };
+            for (int attempt = 1; attempt <= 11; attempt++)
+            {
+                client.Connect();
+                Ui.WaitUntil(() => failures == attempt, "failed attempt " + attempt);
+            }
+
+            var logged = ListLogger.Entries.Where(e => e.Contains("An error occurred while connecting")).ToList();
+            Assert.Single(logged);
+            Assert.StartsWith("Error ", logged[0]);
+        }
+
+        [Fact]
         public void Log4NetFactoryHandsEntriesToLog4NetAtItsLevels()
         {
             Directory.CreateDirectory(_dir);
