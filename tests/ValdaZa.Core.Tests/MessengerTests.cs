@@ -133,6 +133,7 @@ namespace ValdaZa.Core.Tests
                 Type(_customer, "");
                 Type(_customer, "not sent", Keys.Return | Keys.Shift);
                 Type(_customer, "not sent", Keys.Return | Keys.Control);
+                Type(_customer, "not sent", Keys.Return | Keys.Alt);
                 Type(_customer, "hello, how {are} you?");
 
                 Expect(_consultant, MessageControl.BubblePositionEnum.Left, "hello, how {are} you?");
