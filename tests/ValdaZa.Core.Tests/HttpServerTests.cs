@@ -81,12 +81,13 @@ namespace ValdaZa.Core.Tests
             return response;
         }
 
-        private static string ReadLine(Stream stream)
+        /// <summary>A line without its CR LF, read byte by byte so nothing after it is taken.</summary>
+        public static string ReadLine(Stream stream)
         {
             var bytes = new List<byte>();
             for (int b = stream.ReadByte(); b != '\n' && b != -1; b = stream.ReadByte())
                 bytes.Add((byte)b);
-            return Encoding.ASCII.GetString(bytes.ToArray()).TrimEnd('\r');
+            return Encoding.UTF8.GetString(bytes.ToArray()).TrimEnd('\r');
         }
 
         private TcpClient Dial()

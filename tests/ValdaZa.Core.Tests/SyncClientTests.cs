@@ -42,14 +42,7 @@ namespace ValdaZa.Core.Tests
 
     public class SyncClientTests
     {
-        private static string ReadLine(Socket socket)
-        {
-            var bytes = new MemoryStream();
-            var one = new byte[1];
-            while (socket.Receive(one) == 1 && one[0] != '\n')
-                bytes.WriteByte(one[0]);
-            return Encoding.UTF8.GetString(bytes.ToArray()).TrimEnd('\r');
-        }
+        private static string ReadLine(Socket socket) { return HttpServerTests.ReadLine(new NetworkStream(socket)); }
 
         private static void Send(Socket socket, string text) { socket.Send(Encoding.UTF8.GetBytes(text)); }
 

@@ -57,13 +57,7 @@ namespace ValdaZa.Core.Tests
         private void Write(byte[] bytes) { _stream.Write(bytes, 0, bytes.Length); }
         private void Write(string text) { Write(Encoding.UTF8.GetBytes(text)); }
 
-        private string ReadLine()
-        {
-            var bytes = new List<byte>();
-            for (int b = _stream.ReadByte(); b != '\n' && b != -1; b = _stream.ReadByte())
-                bytes.Add((byte)b);
-            return Encoding.UTF8.GetString(bytes.ToArray()).TrimEnd('\r');
-        }
+        private string ReadLine() { return HttpServerTests.ReadLine(_stream); }
 
         private List<string> ReadHead()
         {
