@@ -221,7 +221,7 @@ namespace ValdaZa.Core.Remote
                 pgbar.Value = 0;
 
                 // Reads in buffersize chunks, and the last read takes only the remainder. With
-                // 10000 bytes and 4096 the reads are 4096, 4096 and 1808. Progress shows 0 and 41
+                // 10000 bytes and 4096 the reads are 4096, 4096 and 1808. Progress shows 41 and 82
                 // after the first two reads, then 100. A zero length reads nothing and leaves an
                 // empty file.
                 for (int i = 0; i < fileLength; i += buffersize)
@@ -236,8 +236,8 @@ namespace ValdaZa.Core.Remote
                     else
                     {
                         client.Driver.ReadToStream(_saveFileStream, buffersize);
-                        // Progress is computed from the bytes received before this chunk.
-                        pgbar.Value = (int)Math.Round(i * 100d / fileLength);
+                        // Progress counts the bytes received with this chunk.
+                        pgbar.Value = (int)Math.Round((i + buffersize) * 100d / fileLength);
                     }
                 }
 

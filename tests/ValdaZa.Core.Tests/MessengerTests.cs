@@ -167,6 +167,34 @@ namespace ValdaZa.Core.Tests
             Assert.True(_consultant.Client.IsConnected);
         }
 
+        [Fact]
+        public void TheProgressBarCountsEachChunkAndADownloadOfWholeChunksEndsAt100()
+        {
+            Ui.Run(() => _customer.Close());
+            var target = Path.Combine(_dir, "chunks.bin");
+            var bytes = new byte[8192];
+            new Random(1).NextBytes(bytes);
+            using (var spy = _relay.Spy())
+            {
+                var stream = spy.GetStream();
+                var reader = new StreamReader(stream);
+                var offer = Encoding.ASCII.GetBytes("REQFILESEND chunks.bin\r\n");
+                stream.Write(offer, 0, offer.Length);
+                Ui.Answer("File DownLoad", "Yes");
+                Ui.Answer(SaveTitle, "Save", target);
+                Assert.Equal("RESFILESEND S", reader.ReadLine().ToUpperInvariant());
+
+                var length = Encoding.ASCII.GetBytes("REQFILEDOWNLOAD 8192\r\n");
+                stream.Write(length, 0, length.Length);
+                stream.Write(bytes, 0, 4096);
+                Ui.WaitUntil(() => Ui.Run(() => Ui.Field<ProgressBar>(_consultant, "pgbar").Value) == 50, "progress 50");
+                stream.Write(bytes, 4096, 4096);
+                Ui.WaitUntil(() => Ui.Run(() => Ui.Field<ProgressBar>(_consultant, "pgbar").Value) == 100, "progress 100");
+                Ui.WaitUntil(() => !Ui.Field<FileStream>(_consultant, "_saveFileStream").CanWrite, "the saved file closed");
+                Assert.Equal(bytes, File.ReadAllBytes(target));
+            }
+        }
+
         [Theory]
         [InlineData("No", null)]
         [InlineData("Yes", "Cancel")]
