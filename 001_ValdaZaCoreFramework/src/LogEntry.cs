@@ -338,12 +338,15 @@ namespace ValdaZa.Core.Framework
         public override string ToString()
         {
             // When an exception is attached, its details are appended as a titled section after
-            // the text collected so far.
+            // the text collected so far, for this call only, so each logger shows it once.
+            int length = MessageBuilder.Length;
             if (Exception != null)
             {
                 AddMessage("ThrowException Information", Exception.vToString());
             }
-            return MessageBuilder.ToString();
+            string text = MessageBuilder.ToString();
+            MessageBuilder.Length = length;
+            return text;
         }
 
         /// <summary>

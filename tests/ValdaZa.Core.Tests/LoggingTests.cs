@@ -66,7 +66,7 @@ namespace ValdaZa.Core.Tests
             Config(@"
   <logger name='console'><param name='logLevel' value='INFO' /></logger>
   <logger name='console' ref-name='stderr'><param name='target' value='Console.Error' /><param name='logLevel' value='ERROR' /></logger>
-  <logger name='file'><param name='file' value='DIR/sub/{App}.log' /></logger>
+  <logger name='file'><param name='file' value='DIR/{App}/app.log' /></logger>
   <logger name='list' type='ValdaZa.Core.Tests.ListLogger, ValdaZa.Core.Tests'><param name='maxLogLevel' value='DEBUG' /></logger>
   <root><logger-ref name='console' /><logger-ref name='stderr' /><logger-ref name='file' /></root>
   <root name='Audit'><logger-ref name='list' /></root>");
@@ -97,11 +97,12 @@ namespace ValdaZa.Core.Tests
             Assert.Contains("failed 3", stderr.ToString());
             Assert.DoesNotContain("info 2", stderr.ToString());
 
-            var file = Read(Path.Combine("sub", "demo.log"));
+            Assert.False(Directory.Exists(Path.Combine(_dir, "{App}")));
+            var file = Read(Path.Combine("demo", "app.log"));
             Assert.Matches(new Regex(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d: DEBUG: debug 1", RegexOptions.Multiline), file);
             Assert.Matches(new Regex(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d: INFO: info 2", RegexOptions.Multiline), file);
             Assert.Contains("ERROR: failed 3: System.InvalidOperationException: boom", file);
-            Assert.Contains("ThrowException Information", file);
+            Assert.Single(Regex.Matches(file, "ThrowException Information").Cast<Match>());
 
             Assert.Equal(new[] { "Trace audit trace", "Warning fallback" }, ListLogger.Entries);
         }
@@ -117,10 +118,12 @@ namespace ValdaZa.Core.Tests
             LogManager.Write("warn", LogType.Warning);
             LogManager.Write("error", LogType.Error);
             LogManager.Write("fatal", LogType.Fatal);
-            LogManager.LogFilter = entry => !entry.ToString().Contains("secret");
+            LogManager.LogFilter = entry => entry.LogType >= LogType.Error && !entry.ToString().Contains("secret");
+            LogManager.Write("filtered warn", LogType.Warning);
             LogManager.Write("secret error", LogType.Error);
+            LogManager.Write("kept error", LogType.Error);
 
-            Assert.Equal(new[] { "Warning warn", "Error error" }, ListLogger.Entries);
+            Assert.Equal(new[] { "Warning warn", "Error error", "Error kept error" }, ListLogger.Entries);
         }
 
         [Fact]

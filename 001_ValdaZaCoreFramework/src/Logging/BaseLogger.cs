@@ -155,14 +155,14 @@ namespace ValdaZa.Core.Framework.Logging
         /// <param name="log">LogEntry to log</param>
         public void Write(ILogEntry log, LogType logType = LogType.Error)
         {
-            // The level range is checked first, then the global filter. LogType is set only after
-            // both pass, so the filter sees the value the entry already had. Exceptions from
+            // The level range is checked first, then the global filter. LogType is set before
+            // both, so the filter sees the level the entry is written at. Exceptions from
             // filtering or writing are swallowed, so this method does not throw from them.
             try
             {
+                log.LogType = logType;
                 if (ShouldLog(logType) && LogManager.LogFilter(log))
                 {
-                    log.LogType = logType;
                     ProcessLog(log);
                 }
             }

@@ -19,8 +19,8 @@ namespace ValdaZa.Core.Framework.Logging
         public FileLogger(HashDictionary<string> parameters) : base(parameters) { }
 
         /// <summary>
-        /// Built once. A relative path is taken from the application base directory, the directory
-        /// is created if missing, and placeholders are filled from LogManager.ExtendedProperties.
+        /// Built once. A relative path is taken from the application base directory, placeholders
+        /// are filled from LogManager.ExtendedProperties, and then the directory is created if missing.
         /// </summary>
         protected string LogFilePath
         {
@@ -28,13 +28,13 @@ namespace ValdaZa.Core.Framework.Logging
             {
                 if (_filePath == null)
                 {
-                    string path = Parameters["file"].vAdjustPath(AppDomain.CurrentDomain.BaseDirectory);
+                    string path = Parameters["file"].vAdjustPath(AppDomain.CurrentDomain.BaseDirectory).vResolve(LogManager.ExtendedProperties);
                     string directionaryPath = Path.GetDirectoryName(path);
                     if (!Directory.Exists(directionaryPath))
                     {
                         Directory.CreateDirectory(directionaryPath);
                     }
-                    _filePath = path.vResolve(LogManager.ExtendedProperties);
+                    _filePath = path;
                 }
                 return _filePath;
             }
