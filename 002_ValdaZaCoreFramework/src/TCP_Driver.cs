@@ -629,19 +629,24 @@ namespace ValdaZa.Core.Framework
                 if (!endPoint.IsAvailable && !endPoint.IsFailTimeExpired())
                     continue;
 
-                // Only the first eligible endpoint is tried; if its connect throws, the exception
-                // propagates and later endpoints are not attempted.
-                Open(endPoint);
-                return;
+                // A SocketException marks this endpoint failed and the next one is tried.
+                try
+                {
+                    Open(endPoint);
+                    return;
+                }
+                catch (SocketException)
+                {
+                }
             }
 
-            // Reached when the list is empty or every endpoint was skipped.
+            // Reached when the list is empty or every endpoint was skipped or failed.
             throw new SocketException(10065);
         }
         public virtual void Open(TCP_EndPoint endPoint)
         {
-            // Always an IPv4 socket, whatever the endpoint's address family.
-            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            // The socket takes the endpoint's address family, IPv4 or IPv6.
+            var socket = new Socket(endPoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             try
             {
                 IAsyncResult ar = socket.BeginConnect(endPoint, null, null);

@@ -319,16 +319,12 @@ namespace ValdaZa.Core.Framework
                 if (_driver == null || _driver.Socket == null)
                     return false;
 
-                // Unlike TCP_Driver.IsConnected, this returns true only when the socket is
-                // readable and has data waiting; an idle open socket reports false.
+                // Like TCP_Driver.IsConnected: readable with nothing available means the peer
+                // closed; an idle open socket reports true.
                 if (_driver.Socket.Poll(1, SelectMode.SelectRead))
                 {
                     if (_driver.Socket.Available == 0)
                         return false;
-                }
-                else
-                {
-                    return false;
                 }
             }
             catch

@@ -408,6 +408,7 @@ namespace ValdaZa.Core.Framework
 
                 // * millisecond(1000 = 1 second).
                 BitConverter.GetBytes((uint)KeepAliveTime).CopyTo(inoptValues, Marshal.SizeOf(dummy));
+                BitConverter.GetBytes((uint)KeepAliveInterval).CopyTo(inoptValues, Marshal.SizeOf(dummy) * 2);
 
                 _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, onOff);
                 _socket.IOControl(IOControlCode.KeepAliveValues, inoptValues, null);

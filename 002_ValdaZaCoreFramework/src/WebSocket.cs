@@ -459,7 +459,8 @@ namespace ValdaZa.Core.Framework
 			// Key Point
 			handshake.AppendLine();
 
-			var response = TCP_NetPacket.Create(StringBuilderPool.ToString(ref handshake), ENUM_NETPACKET_TYPE.FRAME);
+			// AppendLine ends lines in Environment.NewLine; the protocol's lines end in "\r\n".
+			var response = TCP_NetPacket.Create(StringBuilderPool.ToString(ref handshake).Replace(Environment.NewLine, "\r\n"), ENUM_NETPACKET_TYPE.FRAME);
 			response.Write(GetResponseSecurityKey(secKey1, secKey2, challenge));
 
 			Client.Send(response);

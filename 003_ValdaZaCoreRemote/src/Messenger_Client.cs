@@ -66,14 +66,14 @@ namespace ValdaZa.Core.Remote
         }
 
         /// <summary>
-        /// CLOSE is reported only when a driver exists, and before the driver is disposed.
+        /// CLOSE is reported only when a driver exists, and before the base class closes the driver
+        /// (once, so a pooled driver is released once).
         /// </summary>
         protected override void Dispose(bool bManaged)
         {
             if (Driver != null)
             {
                 OnNetworkEvent(NET_EVENT_REASON.CLOSE, null);
-                Driver.SafeDispose();
             }
 
             base.Dispose(bManaged);

@@ -85,6 +85,16 @@ namespace ValdaZa.Core.Tests
             }
         }
 
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern int getsockopt(IntPtr socket, int level, int name, ref int value, ref int length);
+
+        private static int TcpOption(Socket socket, int name)
+        {
+            int value = 0, length = 4;
+            Assert.Equal(0, getsockopt(socket.Handle, 6, name, ref value, ref length));
+            return value;
+        }
+
         private static void Say(TcpClient client, string text)
         {
             var bytes = Encoding.UTF8.GetBytes(text);
@@ -176,6 +186,10 @@ namespace ValdaZa.Core.Tests
             var listener = _server.Listen(_port);
             Ui.WaitUntil(() => _server.Seen.Contains("connect"), "the retried connection", 12);
             Assert.True(connector.IsAvailable);
+            Assert.True(connector.IsConnected());
+            connector.Driver.SetKeepAliveDetails(true, 5000, 3000);
+            Assert.Equal(5, TcpOption(connector.Driver.Socket, 4)); // TCP_KEEPIDLE, seconds
+            Assert.Equal(3, TcpOption(connector.Driver.Socket, 5)); // TCP_KEEPINTVL
 
             connector.Send(TCP_NetPacket.Create("HELLO") < "from-connector" < new EndOfPacket(null));
             Ui.WaitUntil(() => LineClient.Received.Contains("HELLO from-connector"), "the connector's packet");

@@ -21,9 +21,9 @@ namespace ValdaZa.Core.Tests
         public readonly BlockingCollection<Socket> Accepted = new BlockingCollection<Socket>();
         public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
 
-        public PeerServer(int backlog = 10, bool accept = true)
+        public PeerServer(int backlog = 10, bool accept = true, IPAddress address = null)
         {
-            _listener = new TcpListener(IPAddress.Loopback, 0);
+            _listener = new TcpListener(address ?? IPAddress.Loopback, 0);
             _listener.Start(backlog);
             if (accept)
                 Task.Run(() => { try { while (true) Accepted.Add(_listener.AcceptSocket()); } catch (Exception) { } });
@@ -96,33 +96,31 @@ namespace ValdaZa.Core.Tests
         }
 
         [Fact]
-        public void OpenSkipsAFailedEndpointUntilItsTimeIsOverAndRunsOutOfEndpoints()
+        public void OpenFailsOverToTheNextEndpointSkipsAFailedOneAndRunsOutOfEndpoints()
         {
             using (var server = new PeerServer())
+            using (var server6 = new PeerServer(address: IPAddress.IPv6Loopback))
             {
                 var settings = new TCP_ConnectionSetting("Server=127.0.0.2,127.0.0.1;Port=" + server.Port + ";Connect Timeout=2");
                 var dead = settings.HostEndPoints.First(e => e.Host == "127.0.0.2");
-                for (int i = 0; i < 10; i++)
+                for (int i = 0; i < 50 && dead.IsAvailable; i++)
                 {
                     var driver = new Messenger_Driver(settings);
-                    try
-                    {
-                        driver.Open();
-                        Assert.Equal("127.0.0.1", driver.Host);
-                    }
-                    catch (SocketException ex)
-                    {
-                        Assert.Equal(10061, ex.ErrorCode);
-                        Assert.False(dead.IsAvailable);
-                    }
+                    driver.Open();
+                    Assert.Equal("127.0.0.1", driver.Host);
                     driver.Close();
                 }
                 Assert.False(dead.IsAvailable);
 
                 var onlyDead = new TCP_ConnectionSetting("Server=127.0.0.2;Port=" + server.Port);
-                Assert.Throws<SocketException>(() => new Messenger_Driver(onlyDead).Open());
+                var refused = new Messenger_Driver(onlyDead);
+                Assert.Equal(10065, Assert.Throws<SocketException>(() => refused.Open()).ErrorCode);
+                Assert.Equal(10061, ((SocketException)refused.LastException).ErrorCode);
                 var none = Assert.Throws<SocketException>(() => new Messenger_Driver(onlyDead).Open());
                 Assert.Equal(10065, none.ErrorCode);
+
+                using (var client = new Messenger_Client("Server=::1;Port=" + server6.Port))
+                    Assert.True(client.IsConnected);
             }
         }
 
@@ -137,11 +135,41 @@ namespace ValdaZa.Core.Tests
 
                 var settings = new TCP_ConnectionSetting("Server=127.0.0.1;Port=" + server.Port + ";Connect Timeout=1");
                 var watch = Stopwatch.StartNew();
-                var timeout = Assert.Throws<SocketException>(() => new Messenger_Driver(settings).Open());
-                Assert.Equal(10060, timeout.ErrorCode);
+                var driver = new Messenger_Driver(settings);
+                Assert.Throws<SocketException>(() => driver.Open());
+                Assert.Equal(10060, ((SocketException)driver.LastException).ErrorCode);
                 Assert.InRange(watch.Elapsed.TotalSeconds, 0.9, 5);
                 Assert.False(settings.HostEndPoints[0].IsAvailable);
                 fillers.ForEach(s => s.Close());
+            }
+        }
+
+        [Fact]
+        public void APooledDriverIsHeldByOneClientAtATime()
+        {
+            using (var server = new PeerServer())
+            {
+                var settings = TCP_ConnectionSetting.Create("Server=127.0.0.1;Port=" + server.Port + ";Pooling=true;MaxPoolSize=2");
+                var held = new ConcurrentDictionary<Messenger_Driver, bool>();
+                int shared = 0;
+                var threads = Enumerable.Range(0, 6).Select(_ => new Thread(() =>
+                {
+                    for (int round = 0; round < 150; round++)
+                        using (var client = new Messenger_Client(settings))
+                        {
+                            var driver = client.Driver;
+                            if (!held.TryAdd(driver, true))
+                            {
+                                Interlocked.Increment(ref shared);
+                                continue;
+                            }
+                            Thread.Yield();
+                            held.TryRemove(driver, out bool unused);
+                        }
+                })).ToList();
+                threads.ForEach(t => t.Start());
+                threads.ForEach(t => t.Join());
+                Assert.Equal(0, shared);
             }
         }
 

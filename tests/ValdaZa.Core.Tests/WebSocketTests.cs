@@ -157,11 +157,9 @@ namespace ValdaZa.Core.Tests
         public void Hixie76HandshakeAnswersTheChallengeAndFramesWorkBothWays()
         {
             Write("GET /demo HTTP/1.1\r\nHost: example.com\r\nConnection: Upgrade\r\nSec-WebSocket-Key2: 12998 5 Y3 1  .P00\r\nSec-WebSocket-Protocol: sample\r\nUpgrade: WebSocket\r\nSec-WebSocket-Key1: 4 @1  46546xW%0l 1 5\r\nOrigin: http://example.com\r\n\r\n^n:ds[4U");
-            var head = ReadHead();
-            Assert.Equal("HTTP/1.1 101 WebSocket Protocol Handshake", head[0]);
-            Assert.Contains("Sec-WebSocket-Location: ws://example.com/demo", head);
-            Assert.Contains("Sec-WebSocket-Origin: http://example.com", head);
-            Assert.Equal("8jKS'y:G*Co,Wxa-", Encoding.ASCII.GetString(ReadBytes(16)));
+            var answer = "HTTP/1.1 101 WebSocket Protocol Handshake\r\nUpgrade: WebSocket\r\nConnection: Upgrade\r\nSec-WebSocket-Origin: http://example.com\r\n" +
+                "Sec-WebSocket-Location: ws://example.com/demo\r\nSec-WebSocket-Protocol: sample\r\n\r\n8jKS'y:G*Co,Wxa-";
+            Assert.Equal(answer, Encoding.ASCII.GetString(ReadBytes(answer.Length)));
 
             Write(new byte[] { 0x00 }.Concat(Encoding.UTF8.GetBytes("ECHO old")).Concat(new byte[] { 0xFF }).ToArray());
             Assert.Equal(new byte[] { 0x00 }.Concat(Encoding.UTF8.GetBytes("ECHO old\r\n")).Concat(new byte[] { 0xFF }).ToArray(), ReadBytes(12));
