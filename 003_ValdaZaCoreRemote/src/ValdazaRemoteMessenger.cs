@@ -216,9 +216,7 @@ namespace ValdaZa.Core.Remote
                 // an empty path.
                 if (_saveFileStream.vIsNull()) return false;
 
-                pgbar.Minimum = 0;
-                pgbar.Maximum = 100;
-                pgbar.Value = 0;
+                SetProgress(0);
 
                 // Reads in buffersize chunks, and the last read takes only the remainder. With
                 // 10000 bytes and 4096 the reads are 4096, 4096 and 1808. Progress shows 41 and 82
@@ -230,14 +228,14 @@ namespace ValdaZa.Core.Remote
                     if (i + buffersize > fileLength)
                     {
                         client.Driver.ReadToStream(_saveFileStream, fileLength - i);
-                        pgbar.Value = 100;
+                        SetProgress(100);
                         break;
                     }
                     else
                     {
                         client.Driver.ReadToStream(_saveFileStream, buffersize);
                         // Progress counts the bytes received with this chunk.
-                        pgbar.Value = (int)Math.Round((i + buffersize) * 100d / fileLength);
+                        SetProgress((int)Math.Round((i + buffersize) * 100d / fileLength));
                     }
                 }
 
@@ -255,6 +253,18 @@ namespace ValdaZa.Core.Remote
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// The download runs on the network thread, so the bar's value is queued to the UI thread.
+        /// </summary>
+        private void SetProgress(int value)
+        {
+            if (this.InvokeRequired) { this.BeginInvoke(new MethodInvoker(() => SetProgress(value))); return; }
+
+            pgbar.Minimum = 0;
+            pgbar.Maximum = 100;
+            pgbar.Value = value;
         }
 
         /// <summary>
