@@ -231,10 +231,12 @@ namespace ValdaZa.Core.Framework
                     lock (this)
                         if (_hostEndPoints == null)
                         {
-                            _hostEndPoints = new System.Collections.Generic.List<TCP_EndPoint>();
+                            // Filled first and published whole, so no reader sees a part of it.
+                            var hostEndPoints = new System.Collections.Generic.List<TCP_EndPoint>();
                             foreach (var host in this.HostArray)
                                 foreach (var ip in TCP_Driver.GetIPHostEntry(host).AddressList)
-                                    _hostEndPoints.Add(new TCP_EndPoint(host, ip, this.Port));
+                                    hostEndPoints.Add(new TCP_EndPoint(host, ip, this.Port));
+                            _hostEndPoints = hostEndPoints;
                         }
 
                 return _hostEndPoints;
@@ -423,11 +425,11 @@ namespace ValdaZa.Core.Framework
 
                 case "sslmode":
                 case "ssl mode":
-                    this.SslMode = (TCP_SslMode)Convert.ToUInt32(value);
+                    this.SslMode = (TCP_SslMode)Enum.Parse(typeof(TCP_SslMode), value.ToString(), true);
                     break;
                 case "sslprotocol":
                 case "enabledsslprotocols":
-                    this.EnabledSslProtocols = (SslProtocols)Convert.ToUInt32(value);
+                    this.EnabledSslProtocols = (SslProtocols)Enum.Parse(typeof(SslProtocols), value.ToString(), true);
                     break;
                 case "certificate file":
                     this.CertificateFile = (string)value;
@@ -436,7 +438,7 @@ namespace ValdaZa.Core.Framework
                     this.CertificatePassword = (string)value;
                     break;
                 case "certificate store location":
-                    this.CertificateStoreLocation = (TCP_CertificateStoreLocation)Convert.ToUInt32(value);
+                    this.CertificateStoreLocation = (TCP_CertificateStoreLocation)Enum.Parse(typeof(TCP_CertificateStoreLocation), value.ToString(), true);
                     break;
                 default:
                     this.ExtraProperties[name] = value;

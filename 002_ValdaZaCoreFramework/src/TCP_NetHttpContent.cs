@@ -64,7 +64,7 @@ namespace ValdaZa.Core.Framework
             public void SaveAs(Stream stream, bool withCompression = false)
             {
                 if (withCompression)
-                    LocalPath.vWriteFileWithCompressionTo(stream, CompressionType.None);
+                    LocalPath.vWriteFileWithCompressionTo(stream, CompressionType.GZip);
                 else
                     LocalPath.vWriteFileTo(stream);
             }
@@ -123,7 +123,7 @@ namespace ValdaZa.Core.Framework
                 if (_response == null)
                 {
                     _response = new HttpResponseMessage();
-                    _response.Headers.Add("Date", DateTime.Now.ToString("r"));
+                    _response.Headers.Add("Date", DateTime.UtcNow.ToString("r"));
                     _response.Headers.Add("Server", "ValdaZaNetServer");
                     _response.Content = new ByteArrayContent(ECConst.EmptyByteArray);
                     _response.Content.Headers.TryAddWithoutValidation("Content-Type", "application/json; charset=UTF-8");
@@ -369,7 +369,7 @@ namespace ValdaZa.Core.Framework
                 }
             }
             else if (Request.Content.Headers.ContentLength > 0 &&
-                _contentType.Contains(Request.Content.Headers.ContentType.MediaType))
+                _contentType.Contains(Request.Content.Headers.ContentType?.MediaType))
             {
                 /*
                  * uri에 따라 encryptedOnly여부

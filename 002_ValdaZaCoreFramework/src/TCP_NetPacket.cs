@@ -272,6 +272,7 @@ namespace ValdaZa.Core.Framework
         {
             bool isCrLf = false;
             int startIndex = 0;
+            string lastToken = null; // the last parameter as it came, still escaped
 
             int len = source.Length;
             for (int i = 0; i < len; i++)
@@ -285,11 +286,12 @@ namespace ValdaZa.Core.Framework
                     else
                     {
                         packet.Parameters.Add(TCP_NetPacket.Unescape(source, startIndex, i - startIndex));
+                        lastToken = source.Substring(startIndex, i - startIndex);
                     }
 
                     // A CR is taken together with the LF after it, so CRLF counts as one
-                    // separator.
-                    if (source[i] == '\r') i++;
+                    // separator; a lone CR is a separator of its own.
+                    if (source[i] == '\r' && i + 1 < len && source[i + 1] == '\n') i++;
                     if (source[i] == '\n') isCrLf = true;
                     startIndex = i + 1;
                 }
@@ -306,12 +308,14 @@ namespace ValdaZa.Core.Framework
                 else
                 {
                     packet.Parameters.Add(TCP_NetPacket.Unescape(source, startIndex, len - startIndex));
+                    lastToken = source.Substring(startIndex, len - startIndex);
                 }
             }
 
             if (packet.Parameters.Count > 0)
             {
-                Match match = SizeRegex.Match(packet.Parameters[packet.Parameters.Count - 1]);
+                // Matched before unescaping, so an escaped "{5}" value is not taken for a size.
+                Match match = SizeRegex.Match(lastToken ?? packet.Parameters[packet.Parameters.Count - 1]);
                 if (match.Success)
                 {
                     packet.Parameters[packet.Parameters.Count - 1] = match.Groups[1].Value;

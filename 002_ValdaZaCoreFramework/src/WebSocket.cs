@@ -55,8 +55,10 @@ namespace ValdaZa.Core.Framework
 			}
 			else
 			{
-				var packet = readBuffer.TokenString((Byte)0x0A);
-				if ((packet.vIsEmpty())) return null;
+				// Once a Draft-76 request's headers are read, only its 8 challenge bytes are awaited.
+				var awaitingChallenge = _Request.Protocol == ENUM_WEBSOCKET_PROTOCOL.Hybi00;
+				var packet = awaitingChallenge ? null : readBuffer.TokenString((Byte)0x0A);
+				if ((packet.vIsEmpty()) && !awaitingChallenge) return null;
 
 				if ((_Request.ParseRequest(readBuffer, packet)))
 				{
@@ -243,8 +245,8 @@ namespace ValdaZa.Core.Framework
 
 		public Boolean ParseRequest(SafeBuffer readBuffer, String packet)
 		{
-			var ok = false;
-			for (; packet != null; packet = readBuffer.TokenString((Byte)0x0A))
+			var ok = Protocol == ENUM_WEBSOCKET_PROTOCOL.Hybi00;
+			for (; !ok && packet != null; packet = readBuffer.TokenString((Byte)0x0A))
 			{
 				ok = ParseHeader(packet);
 
@@ -253,8 +255,10 @@ namespace ValdaZa.Core.Framework
 
 			if (ok)
 			{
-				InitRequest();
+				if (Protocol != ENUM_WEBSOCKET_PROTOCOL.Hybi00) InitRequest();
 
+				// Draft-76's 8 challenge bytes may come in a later read than the headers.
+				if (Protocol == ENUM_WEBSOCKET_PROTOCOL.Hybi00 && readBuffer.Position < 8) return false;
 				if (!String.IsNullOrEmpty(RequestPath) && readBuffer.Position == 8)
 				{
 					ChallengeBytes = readBuffer.GetBytes(8, true);
@@ -545,8 +549,8 @@ namespace ValdaZa.Core.Framework
 
 			Array.Copy(challenge.Array, challenge.Offset, input, 8, 8);
 
-			MD5 md5 = MD5.Create();
-			return md5.ComputeHash(input);
+			using (MD5 md5 = MD5.Create())
+				return md5.ComputeHash(input);
 		}
 
 		private static byte[] ParseKey(string key)

@@ -39,7 +39,8 @@ namespace ValdaZa.Core.Remote
             try
             {
                 string dirPath = Path.GetDirectoryName(filepath);
-                if (!Directory.Exists(dirPath))
+                // A bare file name has no folder part: it is written in the current folder.
+                if (!string.IsNullOrEmpty(dirPath) && !Directory.Exists(dirPath))
                 {
                     Directory.CreateDirectory(dirPath);
                 }

@@ -189,7 +189,7 @@ namespace ValdaZa.Core.Remote
         {
             get
             {
-                return "ECRemoteCustomer.exe";
+                return "ECRemoteCustomerService";
             }
         }
 

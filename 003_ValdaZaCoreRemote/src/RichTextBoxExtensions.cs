@@ -22,7 +22,8 @@ namespace ValdaZa.Core.Remote
         }
 
         /// <summary>
-        /// Same as the overload above, but it also sets a background color for the appended text.
+        /// Same as the overload above, but it also sets a background color for the appended text;
+        /// BackColor is restored afterwards too.
         /// </summary>
         public static void AppendText(this RichTextBox box, string text, Color forecolor, Color backcolor,
             HorizontalAlignment align)
@@ -34,6 +35,7 @@ namespace ValdaZa.Core.Remote
             box.SelectionBackColor = backcolor;
             box.AppendText(text);
             box.SelectionColor = box.ForeColor;
+            box.SelectionBackColor = box.BackColor;
             box.SelectionAlignment = align;
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
@@ -16,8 +17,10 @@ namespace ValdaZa.Core.Remote
     public class ValdazaRemoteMessenger : ECFormBase
     {
         #region 필드
-        private FileStream _sendFileStream;
-        private FileStream _saveFileStream;
+        // Offered files wait here in the order of their offers, which the peer answers in turn;
+        // chosen save files wait in the order of the "S" answers, which their downloads follow.
+        private readonly ConcurrentQueue<FileStream> _sendFileStreams = new ConcurrentQueue<FileStream>();
+        private readonly ConcurrentQueue<FileStream> _saveFileStreams = new ConcurrentQueue<FileStream>();
         private string _host;
         private string _channelNo;
         public Messenger_Client Client;
@@ -162,8 +165,8 @@ namespace ValdaZa.Core.Remote
         }
 
         /// <summary>
-        /// "F" closes the pending outgoing stream. Any other answer sends the length and then the
-        /// whole stream.
+        /// The answer is for the oldest pending offer. "F" closes its stream. Any other answer
+        /// sends the length and then the whole stream.
         /// </summary>
         private bool OnPacketResFileSend(Messenger_Client client, TCP_NetPacket rPacket)
         {
@@ -171,21 +174,23 @@ namespace ValdaZa.Core.Remote
 
             if (rPacket.Read(out successOrfail) == false) return false;
 
+            FileStream sendFileStream;
+            _sendFileStreams.TryDequeue(out sendFileStream);
             if (successOrfail.vIsEquals("F"))
             {
-                if (_sendFileStream.vIsNotNull())
+                if (sendFileStream.vIsNotNull())
                 {
-                    _sendFileStream.Close();
-                    _sendFileStream.SafeDispose();
+                    sendFileStream.Close();
+                    sendFileStream.SafeDispose();
                 }
             }
             else
             {
                 // The length must go first, because the receiver reads it before pulling that many
                 // raw bytes from the driver.
-                this.Client.SendMessage("ReqFileDownload", _sendFileStream.Length);
+                this.Client.SendMessage("ReqFileDownload", sendFileStream.Length);
 
-                var x = new TCP_StreamPacket(_sendFileStream, -1);
+                var x = new TCP_StreamPacket(sendFileStream, -1);
 
                 this.Client.Send(x);
             }
@@ -195,10 +200,11 @@ namespace ValdaZa.Core.Remote
 
         public bool OnPacketResFileCancel(Messenger_Client client, TCP_NetPacket rPacket)
         {
-            if (_sendFileStream.vIsNotNull())
+            FileStream sendFileStream;
+            if (_sendFileStreams.TryDequeue(out sendFileStream))
             {
-                _sendFileStream.Close();
-                _sendFileStream.SafeDispose();
+                sendFileStream.Close();
+                sendFileStream.SafeDispose();
             }
             return true;
         }
@@ -207,6 +213,7 @@ namespace ValdaZa.Core.Remote
         {
             CheckForIllegalCrossThreadCalls = false;
 
+            FileStream saveFileStream = null;
             try
             {
                 int fileLength;
@@ -214,7 +221,7 @@ namespace ValdaZa.Core.Remote
 
                 // Returns false when no save file was opened, for example when the dialog returned
                 // an empty path.
-                if (_saveFileStream.vIsNull()) return false;
+                if (!_saveFileStreams.TryDequeue(out saveFileStream)) return false;
 
                 SetProgress(0);
 
@@ -227,29 +234,31 @@ namespace ValdaZa.Core.Remote
                     //마지막 수신시 나머지 길이만 수신.
                     if (i + buffersize > fileLength)
                     {
-                        client.Driver.ReadToStream(_saveFileStream, fileLength - i);
+                        client.Driver.ReadToStream(saveFileStream, fileLength - i);
                         SetProgress(100);
                         break;
                     }
                     else
                     {
-                        client.Driver.ReadToStream(_saveFileStream, buffersize);
+                        client.Driver.ReadToStream(saveFileStream, buffersize);
                         // Progress counts the bytes received with this chunk.
                         SetProgress((int)Math.Round((i + buffersize) * 100d / fileLength));
                     }
                 }
-
-                // The stream is released after every download, so each transfer needs its own save
-                // dialog.
-                if (_saveFileStream.vIsNotNull())
-                {
-                    _saveFileStream.Close();
-                    _saveFileStream.SafeDispose();
-                }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw ex;
+                throw;
+            }
+            finally
+            {
+                // The stream is released after every download, ended or failed, so each transfer
+                // needs its own save dialog.
+                if (saveFileStream.vIsNotNull())
+                {
+                    saveFileStream.Close();
+                    saveFileStream.SafeDispose();
+                }
             }
 
             return true;
@@ -295,7 +304,7 @@ namespace ValdaZa.Core.Remote
                 if (strFilePath != string.Empty)
                 {
                     //Download 
-                    _saveFileStream = new System.IO.FileStream(strFilePath, FileMode.Create, FileAccess.Write);
+                    _saveFileStreams.Enqueue(new System.IO.FileStream(strFilePath, FileMode.Create, FileAccess.Write));
                 }
 
                 client.SendMessage("ResFileSend", "S");
@@ -433,15 +442,15 @@ namespace ValdaZa.Core.Remote
 
         private void tbxMessge_DragDrop(object sender, DragEventArgs e)
         {
-            // Each dropped file opens a stream and sends its full path as an offer. Only the most
-            // recently opened stream is kept in _sendFileStream.
+            // Each dropped file opens a stream, queued until its offer is answered, and sends its
+            // full path as an offer.
             var x = e.Data.GetData(DataFormats.FileDrop) as string[];
 
             if (x != null)
             {
                 foreach (string file in x)
                 {
-                    _sendFileStream = new System.IO.FileStream(file, FileMode.Open, FileAccess.Read);
+                    _sendFileStreams.Enqueue(new System.IO.FileStream(file, FileMode.Open, FileAccess.Read));
                     this.Client.SendMessage("ReqFileSend", file);
                 }
             }
@@ -465,13 +474,12 @@ namespace ValdaZa.Core.Remote
             diag.Multiselect = true;
             diag.RestoreDirectory = true;
 
-            // As with drag and drop, each selected file replaces _sendFileStream and sends its own
-            // offer.
+            // As with drag and drop, each selected file queues its stream and sends its own offer.
             if (diag.ShowDialog() == DialogResult.OK)
             {
                 foreach (var file in diag.FileNames)
                 {
-                    _sendFileStream = new System.IO.FileStream(file, FileMode.Open, FileAccess.Read);
+                    _sendFileStreams.Enqueue(new System.IO.FileStream(file, FileMode.Open, FileAccess.Read));
                     this.Client.SendMessage("ReqFileSend", file);
                 }
             }

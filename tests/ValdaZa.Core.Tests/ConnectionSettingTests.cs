@@ -22,6 +22,22 @@ namespace ValdaZa.Core.Tests
             Assert.Equal(9, settings.PoolIdleTime);
             Assert.Equal(7, settings.ConnectionIdleTime);
             Assert.Equal(TCP_SslMode.Required, settings.SslMode);
+
+            var named = new TCP_ConnectionSetting("Host=h;SslMode=VerifyCA;SslProtocol=Tls12");
+            Assert.Equal(TCP_SslMode.VerifyCA, named.SslMode);
+            Assert.Equal(SslProtocols.Tls12, named.EnabledSslProtocols);
+        }
+
+        [Fact]
+        public void HostEndPointsAreSeenWholeByThreadsReadingThemAtOnce()
+        {
+            for (int round = 0; round < 50; round++)
+            {
+                var settings = new TCP_ConnectionSetting("Host=127.0.0.1,localhost;Port=1");
+                var counts = new int[4];
+                System.Threading.Tasks.Parallel.For(0, counts.Length, i => counts[i] = settings.HostEndPoints.Count);
+                Assert.All(counts, count => Assert.Equal(settings.HostEndPoints.Count, count));
+            }
         }
 
         [Fact]

@@ -95,10 +95,15 @@ namespace ValdaZa.Core.Tests
             });
         }
 
-        private static void Drop(ValdazaRemoteMessenger window, string path)
+        private static void Drop(ValdazaRemoteMessenger window, params string[] paths)
         {
             Ui.Run(() => Ui.Call(window, "tbxMessge_DragDrop", Ui.Field<TextBox>(window, "tbxMessge"),
-                new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { path }), 0, 0, 0, DragDropEffects.All, DragDropEffects.All)));
+                new DragEventArgs(new DataObject(DataFormats.FileDrop, paths), 0, 0, 0, DragDropEffects.All, DragDropEffects.All)));
+        }
+
+        private static void ExpectFile(string target, string source)
+        {
+            Ui.WaitUntil(() => File.Exists(target) && File.ReadAllBytes(target).SequenceEqual(File.ReadAllBytes(source)), "the saved " + Path.GetFileName(target));
         }
 
         private static void Expect(ValdazaRemoteMessenger window, MessageControl.BubblePositionEnum side, string text)
@@ -150,20 +155,25 @@ namespace ValdaZa.Core.Tests
         }
 
         [Fact]
-        public void AnAcceptedFileArrivesByteForByte()
+        public void TwoDroppedFilesAreOfferedAcceptedAndArriveByteForByte()
         {
             var source = SourceFile(20000);
+            var second = SourceFile(30000);
             var target = Path.Combine(_dir, "saved copy.bin");
-            Drop(_customer, source);
+            var secondTarget = Path.Combine(_dir, "second copy.bin");
+            Drop(_customer, source, second);
             Ui.Answer("File DownLoad", "Yes");
             Ui.Answer(SaveTitle, "Save", target);
+            Ui.WaitUntil(() => !Ui.Run(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == SaveTitle)), "the first save dialog closed");
+            Ui.Answer("File DownLoad", "Yes");
+            Ui.Answer(SaveTitle, "Save", secondTarget);
 
             var name = Path.GetFileName(source);
             Expect(_consultant, MessageControl.BubblePositionEnum.Right, ECRemoteResource.vGetResource("MSG10497").Replace("{0}", name));
             Expect(_customer, MessageControl.BubblePositionEnum.Left, ECRemoteResource.vGetResource("MSG10498").Replace("{0}", name));
+            ExpectFile(target, source);
+            ExpectFile(secondTarget, second);
             Ui.WaitUntil(() => Ui.Run(() => Ui.Field<ProgressBar>(_consultant, "pgbar").Value) == 100, "progress 100");
-            Ui.WaitUntil(() => Ui.Field<FileStream>(_consultant, "_saveFileStream") == null || !Ui.Field<FileStream>(_consultant, "_saveFileStream").CanWrite, "the saved file closed");
-            Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(target));
             Assert.True(_consultant.Client.IsConnected);
         }
 
@@ -190,8 +200,7 @@ namespace ValdaZa.Core.Tests
                 Ui.WaitUntil(() => Ui.Run(() => Ui.Field<ProgressBar>(_consultant, "pgbar").Value) == 50, "progress 50");
                 stream.Write(bytes, 4096, 4096);
                 Ui.WaitUntil(() => Ui.Run(() => Ui.Field<ProgressBar>(_consultant, "pgbar").Value) == 100, "progress 100");
-                Ui.WaitUntil(() => !Ui.Field<FileStream>(_consultant, "_saveFileStream").CanWrite, "the saved file closed");
-                Assert.Equal(bytes, File.ReadAllBytes(target));
+                Ui.WaitUntil(() => File.ReadAllBytes(target).SequenceEqual(bytes), "the saved file");
             }
         }
 
@@ -202,6 +211,7 @@ namespace ValdaZa.Core.Tests
         {
             var source = SourceFile(100);
             Drop(_customer, source);
+            var offered = Ui.Field<System.Collections.Concurrent.ConcurrentQueue<FileStream>>(_customer, "_sendFileStreams").Single();
             Ui.Answer("File DownLoad", question);
             if (saveDialog != null)
                 Ui.Answer(SaveTitle, saveDialog);
@@ -209,7 +219,7 @@ namespace ValdaZa.Core.Tests
             var name = Path.GetFileName(source);
             Expect(_consultant, MessageControl.BubblePositionEnum.Right, ECRemoteResource.vGetResource("MSG10495").Replace("{0}", name));
             Expect(_customer, MessageControl.BubblePositionEnum.Left, ECRemoteResource.vGetResource("MSG10496").Replace("{0}", name));
-            Ui.WaitUntil(() => !Ui.Field<FileStream>(_customer, "_sendFileStream").CanRead, "the offered file closed");
+            Ui.WaitUntil(() => !offered.CanRead, "the offered file closed");
         }
 
         [Fact]

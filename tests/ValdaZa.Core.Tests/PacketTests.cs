@@ -51,6 +51,12 @@ namespace ValdaZa.Core.Tests
             Assert.False(noCrLf.HasNextReadBlock);
 
             Assert.Equal("NOOP", TCP_NetPacket.Parse("noop").Command);
+            Assert.Equal(new[] { "a", "b" }, TCP_NetPacket.Parse("SAY a\rb").Parameters);
+            Assert.Equal(new[] { "a", "" }, TCP_NetPacket.Parse("SAY a\r").Parameters);
+
+            var escapedBraces = TCP_NetPacket.Parse((TCP_NetPacket.Create("SAY") < "{5}" < new EndOfPacket(EOP)).ToString());
+            Assert.Equal(new[] { "{5}" }, escapedBraces.Parameters);
+            Assert.False(escapedBraces.HasNextReadBlock);
             Assert.Throws<ArgumentException>(() => TCP_NetPacket.Parse(""));
         }
 

@@ -53,6 +53,17 @@ namespace ValdaZa.Core.Tests
             Assert.True(ECFormBase.FileSave(target, ECFormBase.FileLoad(source)));
             Assert.Equal("second", File.ReadAllText(target));
             Assert.Equal(FileAttributes.Normal, File.GetAttributes(target));
+
+            var bareName = "copy-" + Guid.NewGuid().ToString("N") + ".txt";
+            try
+            {
+                Assert.True(ECFormBase.FileSave(bareName, ECFormBase.FileLoad(source)));
+                Assert.Equal("second", File.ReadAllText(bareName));
+            }
+            finally
+            {
+                File.Delete(bareName);
+            }
         }
 
         [Fact]

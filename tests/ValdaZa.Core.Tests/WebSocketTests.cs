@@ -153,10 +153,17 @@ namespace ValdaZa.Core.Tests
             Assert.True(NetServerTests.Closed(_client));
         }
 
-        [Fact]
-        public void Hixie76HandshakeAnswersTheChallengeAndFramesWorkBothWays()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Hixie76HandshakeAnswersTheChallengeAndFramesWorkBothWays(bool challengeInALaterRead)
         {
-            Write("GET /demo HTTP/1.1\r\nHost: example.com\r\nConnection: Upgrade\r\nSec-WebSocket-Key2: 12998 5 Y3 1  .P00\r\nSec-WebSocket-Protocol: sample\r\nUpgrade: WebSocket\r\nSec-WebSocket-Key1: 4 @1  46546xW%0l 1 5\r\nOrigin: http://example.com\r\n\r\n^n:ds[4U");
+            Write("GET /demo HTTP/1.1\r\nHost: example.com\r\nConnection: Upgrade\r\nSec-WebSocket-Key2: 12998 5 Y3 1  .P00\r\nSec-WebSocket-Protocol: sample\r\nUpgrade: WebSocket\r\nSec-WebSocket-Key1: 4 @1  46546xW%0l 1 5\r\nOrigin: http://example.com\r\n\r\n" + (challengeInALaterRead ? "" : "^n:ds[4U"));
+            if (challengeInALaterRead)
+            {
+                Thread.Sleep(300);
+                Write("^n:ds[4U");
+            }
             var answer = "HTTP/1.1 101 WebSocket Protocol Handshake\r\nUpgrade: WebSocket\r\nConnection: Upgrade\r\nSec-WebSocket-Origin: http://example.com\r\n" +
                 "Sec-WebSocket-Location: ws://example.com/demo\r\nSec-WebSocket-Protocol: sample\r\n\r\n8jKS'y:G*Co,Wxa-";
             Assert.Equal(answer, Encoding.ASCII.GetString(ReadBytes(answer.Length)));

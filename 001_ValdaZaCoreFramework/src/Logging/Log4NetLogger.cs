@@ -29,32 +29,33 @@ namespace ValdaZa.Core.Framework.Logging
 
         protected override bool ShouldLog(LogType logType)
         {
-            // The level is read once from log4net's enabled flags and cached, so a later log4net
-            // reconfiguration does not change it for this instance.
+            // The lowest level log4net has enabled is read once from its flags and cached, so a
+            // later log4net reconfiguration does not change it for this instance. Trace goes to
+            // log4net's Debug.
             if (_minLogLevel == -1)
             {
-                if (_log4Logger.IsFatalEnabled)
+                if (_log4Logger.IsDebugEnabled)
                 {
-                    _minLogLevel = (int)LogType.Fatal;
-                }
-                else if (_log4Logger.IsErrorEnabled)
-                {
-                    _minLogLevel = (int)LogType.Error;
-                }
-                else if (_log4Logger.IsWarnEnabled)
-                {
-                    _minLogLevel = (int)LogType.Warning;
+                    _minLogLevel = (int)LogType.Trace;
                 }
                 else if (_log4Logger.IsInfoEnabled)
                 {
                     _minLogLevel = (int)LogType.Information;
                 }
+                else if (_log4Logger.IsWarnEnabled)
+                {
+                    _minLogLevel = (int)LogType.Warning;
+                }
+                else if (_log4Logger.IsErrorEnabled)
+                {
+                    _minLogLevel = (int)LogType.Error;
+                }
                 else
                 {
-                    _minLogLevel = (int)LogType.Debug;
+                    _minLogLevel = (int)LogType.Fatal;
                 }
             }
-            return _minLogLevel >= (int)logType;
+            return _minLogLevel <= (int)logType;
         }
 
         protected override void ProcessLog(ILogEntry logEntry)

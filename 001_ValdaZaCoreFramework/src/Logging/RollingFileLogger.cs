@@ -42,7 +42,7 @@ namespace ValdaZa.Core.Framework.Logging
             // A positive maximum size means size-based rolling, and the date then only names the
             // backup. Otherwise the file rolls when the formatted date changes: with "yyyyMMdd", a
             // write at 23:59 followed by one at 00:01 the next day gives different strings and
-            // rolls.
+            // rolls, and the backup is named by the day of its entries, the last write's.
             if (_maximumFileSize > 0)
             {
                 if (LogFilePath.vGetFileSize() >= _maximumFileSize)
@@ -52,7 +52,7 @@ namespace ValdaZa.Core.Framework.Logging
             }
             else if (_lastWriteTime.ToString(_datePattern) != now.ToString(_datePattern))
             {
-                roolFilePath = LogFilePath + "." + now.ToString(_datePattern);
+                roolFilePath = LogFilePath + "." + _lastWriteTime.ToString(_datePattern);
             }
 
             if (!string.IsNullOrEmpty(roolFilePath))
