@@ -32,6 +32,10 @@ namespace ValdaZa.Core.Tests
         {
             var spy = new TcpClient("127.0.0.1", ECRemoteConsts.MessengerPort);
             spy.ReceiveTimeout = 10000;
+            // The relay passes bytes on only to the connections it has listed, and it says so.
+            var listed = "connected: " + spy.Client.LocalEndPoint;
+            for (var line = Process.StandardOutput.ReadLine(); line != listed; line = Process.StandardOutput.ReadLine())
+                Assert.NotNull(line);
             return spy;
         }
 
@@ -101,9 +105,20 @@ namespace ValdaZa.Core.Tests
                 new DragEventArgs(new DataObject(DataFormats.FileDrop, paths), 0, 0, 0, DragDropEffects.All, DragDropEffects.All)));
         }
 
-        private static void ExpectFile(string target, string source)
+        /// <summary>Waits for the saved file to be closed and to hold the bytes.</summary>
+        private static void ExpectFile(string target, byte[] bytes)
         {
-            Ui.WaitUntil(() => File.Exists(target) && File.ReadAllBytes(target).SequenceEqual(File.ReadAllBytes(source)), "the saved " + Path.GetFileName(target));
+            Ui.WaitUntil(() =>
+            {
+                try
+                {
+                    return File.ReadAllBytes(target).SequenceEqual(bytes);
+                }
+                catch (IOException)
+                {
+                    return false; // still open for writing
+                }
+            }, "the saved " + Path.GetFileName(target));
         }
 
         private static void Expect(ValdazaRemoteMessenger window, MessageControl.BubblePositionEnum side, string text)
@@ -155,44 +170,71 @@ namespace ValdaZa.Core.Tests
         }
 
         [Fact]
-        public void TwoDroppedFilesAreOfferedAcceptedAndArriveByteForByte()
+        public void AnAcceptedFileArrivesByteForByte()
         {
             var source = SourceFile(20000);
-            var second = SourceFile(30000);
             var target = Path.Combine(_dir, "saved copy.bin");
-            var secondTarget = Path.Combine(_dir, "second copy.bin");
-            Drop(_customer, source, second);
+            Drop(_customer, source);
             Ui.Answer("File DownLoad", "Yes");
             Ui.Answer(SaveTitle, "Save", target);
-            Ui.WaitUntil(() => !Ui.Run(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == SaveTitle)), "the first save dialog closed");
-            Ui.Answer("File DownLoad", "Yes");
-            Ui.Answer(SaveTitle, "Save", secondTarget);
 
             var name = Path.GetFileName(source);
             Expect(_consultant, MessageControl.BubblePositionEnum.Right, ECRemoteResource.vGetResource("MSG10497").Replace("{0}", name));
             Expect(_customer, MessageControl.BubblePositionEnum.Left, ECRemoteResource.vGetResource("MSG10498").Replace("{0}", name));
-            ExpectFile(target, source);
-            ExpectFile(secondTarget, second);
             Ui.WaitUntil(() => Ui.Run(() => Ui.Field<ProgressBar>(_consultant, "pgbar").Value) == 100, "progress 100");
+            ExpectFile(target, File.ReadAllBytes(source));
             Assert.True(_consultant.Client.IsConnected);
         }
 
         [Fact]
-        public void TheProgressBarCountsEachChunkAndADownloadOfWholeChunksEndsAt100()
+        public void TwoDroppedFilesAreSentEachOnTheAnswerToItsOwnOffer()
+        {
+            Ui.Run(() => _consultant.Close());
+            var first = SourceFile(20000);
+            var second = SourceFile(30000);
+            using (var spy = _relay.Spy())
+            {
+                var stream = spy.GetStream();
+                Drop(_customer, first, second);
+                Assert.StartsWith("REQFILESEND ", HttpServerTests.ReadLine(stream).ToUpperInvariant());
+                Assert.StartsWith("REQFILESEND ", HttpServerTests.ReadLine(stream).ToUpperInvariant());
+                var answers = Encoding.ASCII.GetBytes("RESFILESEND S\r\nRESFILESEND S\r\n");
+                stream.Write(answers, 0, answers.Length);
+
+                foreach (var bytes in new[] { File.ReadAllBytes(first), File.ReadAllBytes(second) })
+                {
+                    Assert.Equal("REQFILEDOWNLOAD " + bytes.Length, HttpServerTests.ReadLine(stream).ToUpperInvariant());
+                    var received = new byte[bytes.Length];
+                    for (int read = 0; read < received.Length;)
+                        read += stream.Read(received, read, received.Length - read);
+                    Assert.Equal(bytes, received);
+                }
+            }
+        }
+
+        [Fact]
+        public void DownloadsGoToTheirOwnSaveFilesAndTheProgressBarCountsEachChunk()
         {
             Ui.Run(() => _customer.Close());
             var target = Path.Combine(_dir, "chunks.bin");
+            var secondTarget = Path.Combine(_dir, "second.bin");
             var bytes = new byte[8192];
             new Random(1).NextBytes(bytes);
             using (var spy = _relay.Spy())
             {
                 var stream = spy.GetStream();
                 var reader = new StreamReader(stream);
-                var offer = Encoding.ASCII.GetBytes("REQFILESEND chunks.bin\r\n");
-                stream.Write(offer, 0, offer.Length);
-                Ui.Answer("File DownLoad", "Yes");
-                Ui.Answer(SaveTitle, "Save", target);
-                Assert.Equal("RESFILESEND S", reader.ReadLine().ToUpperInvariant());
+                // Two offers, each accepted and saved before the next; the downloads follow.
+                foreach (var file in new[] { target, secondTarget })
+                {
+                    var offer = Encoding.ASCII.GetBytes("REQFILESEND " + Path.GetFileName(file) + "\r\n");
+                    stream.Write(offer, 0, offer.Length);
+                    Ui.Answer("File DownLoad", "Yes");
+                    Ui.Answer(SaveTitle, "Save", file);
+                    string answer;
+                    do answer = reader.ReadLine().ToUpperInvariant(); while (answer.StartsWith("CHAT "));
+                    Assert.Equal("RESFILESEND S", answer);
+                }
 
                 var length = Encoding.ASCII.GetBytes("REQFILEDOWNLOAD 8192\r\n");
                 stream.Write(length, 0, length.Length);
@@ -200,7 +242,11 @@ namespace ValdaZa.Core.Tests
                 Ui.WaitUntil(() => Ui.Run(() => Ui.Field<ProgressBar>(_consultant, "pgbar").Value) == 50, "progress 50");
                 stream.Write(bytes, 4096, 4096);
                 Ui.WaitUntil(() => Ui.Run(() => Ui.Field<ProgressBar>(_consultant, "pgbar").Value) == 100, "progress 100");
-                Ui.WaitUntil(() => File.ReadAllBytes(target).SequenceEqual(bytes), "the saved file");
+                ExpectFile(target, bytes);
+
+                var secondDownload = Encoding.ASCII.GetBytes("REQFILEDOWNLOAD 100\r\n").Concat(bytes.Take(100)).ToArray();
+                stream.Write(secondDownload, 0, secondDownload.Length);
+                ExpectFile(secondTarget, bytes.Take(100).ToArray());
             }
         }
 
