@@ -74,10 +74,7 @@ namespace ValdaZa.Core.Tests
                 var pair = line.Split(new[] { ':' }, 2);
                 response.Headers[pair[0]] = pair[1].Trim();
             }
-            var body = new byte[int.Parse(response.Headers["Content-Length"])];
-            for (int read = 0; read < body.Length;)
-                read += stream.Read(body, read, body.Length - read);
-            response.Body = Encoding.UTF8.GetString(body);
+            response.Body = Encoding.UTF8.GetString(ReadBytes(stream, int.Parse(response.Headers["Content-Length"])));
             return response;
         }
 
@@ -88,6 +85,15 @@ namespace ValdaZa.Core.Tests
             for (int b = stream.ReadByte(); b != '\n' && b != -1; b = stream.ReadByte())
                 bytes.Add((byte)b);
             return Encoding.UTF8.GetString(bytes.ToArray()).TrimEnd('\r');
+        }
+
+        /// <summary>Exactly count bytes, over as many reads as they take.</summary>
+        public static byte[] ReadBytes(Stream stream, int count)
+        {
+            var bytes = new byte[count];
+            for (int read = 0; read < count;)
+                read += stream.Read(bytes, read, count - read);
+            return bytes;
         }
 
         private TcpClient Dial()

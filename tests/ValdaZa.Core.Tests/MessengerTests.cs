@@ -204,10 +204,7 @@ namespace ValdaZa.Core.Tests
                 foreach (var bytes in new[] { File.ReadAllBytes(first), File.ReadAllBytes(second) })
                 {
                     Assert.Equal("REQFILEDOWNLOAD " + bytes.Length, HttpServerTests.ReadLine(stream).ToUpperInvariant());
-                    var received = new byte[bytes.Length];
-                    for (int read = 0; read < received.Length;)
-                        read += stream.Read(received, read, received.Length - read);
-                    Assert.Equal(bytes, received);
+                    Assert.Equal(bytes, HttpServerTests.ReadBytes(stream, bytes.Length));
                 }
             }
         }

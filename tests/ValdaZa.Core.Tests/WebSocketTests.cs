@@ -67,13 +67,7 @@ namespace ValdaZa.Core.Tests
             return lines;
         }
 
-        private byte[] ReadBytes(int count)
-        {
-            var bytes = new byte[count];
-            for (int read = 0; read < count;)
-                read += _stream.Read(bytes, read, count - read);
-            return bytes;
-        }
+        private byte[] ReadBytes(int count) { return HttpServerTests.ReadBytes(_stream, count); }
 
         public static byte[] Frame(int opCode, byte[] payload, bool fin = true)
         {
