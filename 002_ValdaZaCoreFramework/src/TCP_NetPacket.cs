@@ -272,7 +272,7 @@ namespace ValdaZa.Core.Framework
         {
             bool isCrLf = false;
             int startIndex = 0;
-            string lastToken = null; // the last parameter as it came, still escaped
+            int lastStart = -1, lastLength = 0; // where the last parameter stands, still escaped
 
             int len = source.Length;
             for (int i = 0; i < len; i++)
@@ -286,7 +286,7 @@ namespace ValdaZa.Core.Framework
                     else
                     {
                         packet.Parameters.Add(TCP_NetPacket.Unescape(source, startIndex, i - startIndex));
-                        lastToken = source.Substring(startIndex, i - startIndex);
+                        lastStart = startIndex; lastLength = i - startIndex;
                     }
 
                     // A CR is taken together with the LF after it, so CRLF counts as one
@@ -308,14 +308,14 @@ namespace ValdaZa.Core.Framework
                 else
                 {
                     packet.Parameters.Add(TCP_NetPacket.Unescape(source, startIndex, len - startIndex));
-                    lastToken = source.Substring(startIndex, len - startIndex);
+                    lastStart = startIndex; lastLength = len - startIndex;
                 }
             }
 
             if (packet.Parameters.Count > 0)
             {
                 // Matched before unescaping, so an escaped "{5}" value is not taken for a size.
-                Match match = SizeRegex.Match(lastToken ?? packet.Parameters[packet.Parameters.Count - 1]);
+                Match match = SizeRegex.Match(lastStart >= 0 ? source.Substring(lastStart, lastLength) : packet.Parameters[packet.Parameters.Count - 1]);
                 if (match.Success)
                 {
                     packet.Parameters[packet.Parameters.Count - 1] = match.Groups[1].Value;
