@@ -210,7 +210,7 @@ namespace ValdaZa.Core.Framework
         }
 
         /// <summary>
-        /// Messages
+        /// MessageBuilder
         /// </summary>
         public StringBuilder MessageBuilder
         {

@@ -37,8 +37,7 @@ namespace ValdaZa.Core.Framework.Logging
         /// <param name="args">Arguments for message format</param>
         public void Trace(string format, params object[] args)
         {
-            string message = format.vFormat(args);
-            Write(message, LogType.Trace);
+            Write(format.vFormat(args), LogType.Trace);
         }
 
         /// <summary>
@@ -261,8 +260,8 @@ namespace ValdaZa.Core.Framework.Logging
             {
                 // The header is built from the sortable "s" timestamp (yyyy-MM-ddTHH:mm:ss) and
                 // the level prefix, and the entry text follows on the same line.
-                writer.Write(((logEntry).TimeStamp.ToString("s").vBuildString(": ", (logEntry).LogTypePrefix)));
-                writer.WriteLine((logEntry != null ? (logEntry).ToString() : string.Empty));
+                writer.Write(logEntry.TimeStamp.ToString("s").vBuildString(": ", logEntry.LogTypePrefix));
+                writer.WriteLine(logEntry != null ? logEntry.ToString() : string.Empty);
                 writer.Flush();
             }
         }
@@ -274,7 +273,7 @@ namespace ValdaZa.Core.Framework.Logging
         {
             lock (writer)
             {
-                writer.WriteLine((logEntry != null ? (logEntry).ToString() : string.Empty));
+                writer.WriteLine(logEntry != null ? logEntry.ToString() : string.Empty);
                 writer.Flush();
             }
         }

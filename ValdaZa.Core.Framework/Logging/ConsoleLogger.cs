@@ -3,7 +3,7 @@ using System;
 namespace ValdaZa.Core.Framework.Logging
 {
     /// <summary>
-    /// LogWriterToConsole
+    /// ConsoleLogger
     /// </summary>
     public class ConsoleLogger : BaseLogger
     {

@@ -4,7 +4,7 @@ using System.IO;
 namespace ValdaZa.Core.Framework.Logging
 {
     /// <summary>
-    /// LogWriterToFile
+    /// FileLogger
     /// </summary>
     public class FileLogger : BaseLogger
     {
@@ -29,10 +29,10 @@ namespace ValdaZa.Core.Framework.Logging
                 if (_filePath == null)
                 {
                     string path = Parameters["file"].vAdjustPath(AppDomain.CurrentDomain.BaseDirectory).vResolve(LogManager.ExtendedProperties);
-                    string directionaryPath = Path.GetDirectoryName(path);
-                    if (!Directory.Exists(directionaryPath))
+                    string directoryPath = Path.GetDirectoryName(path);
+                    if (!Directory.Exists(directoryPath))
                     {
-                        Directory.CreateDirectory(directionaryPath);
+                        Directory.CreateDirectory(directoryPath);
                     }
                     _filePath = path;
                 }

@@ -21,14 +21,14 @@ namespace ValdaZa.Core.Framework.Logging
             HashSet<ILogger> roots = RootLoggers("LogManager");
             if (roots.Count <= 0 && System.Diagnostics.Debugger.IsAttached)
             {
-                    roots.Add(new DebugLogger());
+                roots.Add(new DebugLogger());
             }
         }
 
         /// <summary>
         /// LoggerMap
         /// </summary>
-        public HashDictionary<ILogger> LoggerMap { get { return _writerMap; } }
+        public HashDictionary<ILogger> LoggerMap { get { return _loggerMap; } }
 
         public static LoggerConfig Current
         {
@@ -76,7 +76,7 @@ namespace ValdaZa.Core.Framework.Logging
         }
 
         /// <summary>
-        /// ReadLogWriter
+        /// ReadLogger
         /// </summary>
         /// <param name="node">XmlNode</param>
         /// <exception cref="ArgumentException"></exception>
@@ -87,10 +87,10 @@ namespace ValdaZa.Core.Framework.Logging
             // must already be a provider key such as "console" or "file".
             string name = node.Attributes["name"].Value;
             string refName = node.Attributes["ref-name"].vIfNotNull(attr => attr.Value, null);
-            Type assemblyName = node.Attributes["type"].vIfNotNull(attr => AssemblyTypeLoader.LoadType(attr.Value), null);
-            if (assemblyName != null)
+            Type loggerType = node.Attributes["type"].vIfNotNull(attr => AssemblyTypeLoader.LoadType(attr.Value), null);
+            if (loggerType != null)
             {
-                LogManager.LogFactory.Providers[name] = assemblyName;
+                LogManager.LogFactory.Providers[name] = loggerType;
             }
 
             BaseLogger loggerInstance = (BaseLogger)LogManager.LogFactory.Providers[name].vCreateInstance();
@@ -127,6 +127,6 @@ namespace ValdaZa.Core.Framework.Logging
 
         HashDictionary<HashSet<ILogger>> _rootMap = new HashDictionary<HashSet<ILogger>>();
 
-        HashDictionary<ILogger> _writerMap = new HashDictionary<ILogger>();
+        HashDictionary<ILogger> _loggerMap = new HashDictionary<ILogger>();
     }
 }

@@ -13,7 +13,7 @@ namespace ValdaZa.Core.Framework.Logging
 
         protected override void ProcessLog(ILogEntry logEntry)
         {
-            OutputDebugString((logEntry).ToString());
+            OutputDebugString(logEntry.ToString());
         }
     }
 }

@@ -5,7 +5,7 @@ using System.Linq;
 namespace ValdaZa.Core.Framework.Logging
 {
     /// <summary>
-    /// LoggerRollingFile
+    /// RollingFileLogger
     /// </summary>
     public class RollingFileLogger : FileLogger
     {
@@ -30,7 +30,7 @@ namespace ValdaZa.Core.Framework.Logging
             // Runs before every write. Settings are read on the first call only, with the date
             // pattern defaulting to "yyyyMMdd" and the backup limit to 7.
             DateTime now = DateTime.Now;
-            string roolFilePath = null;
+            string rollFilePath = null;
             if (_initedWriter == false)
             {
                 _datePattern = Parameters["datePattern"].vSafe("yyyyMMdd");
@@ -47,15 +47,15 @@ namespace ValdaZa.Core.Framework.Logging
             {
                 if (LogFilePath.vGetFileSize() >= _maximumFileSize)
                 {
-                    roolFilePath = LogFilePath + "." + now.ToString(_datePattern);
+                    rollFilePath = LogFilePath + "." + now.ToString(_datePattern);
                 }
             }
             else if (_lastWriteTime.ToString(_datePattern) != now.ToString(_datePattern))
             {
-                roolFilePath = LogFilePath + "." + _lastWriteTime.ToString(_datePattern);
+                rollFilePath = LogFilePath + "." + _lastWriteTime.ToString(_datePattern);
             }
 
-            if (!string.IsNullOrEmpty(roolFilePath))
+            if (!string.IsNullOrEmpty(rollFilePath))
             {
                 // Backups are files named like the log without its extension plus ".*", excluding
                 // the log itself.
@@ -74,7 +74,7 @@ namespace ValdaZa.Core.Framework.Logging
                     _fileWriter.Dispose();
                     _fileWriter = null;
                 }
-                LogFilePath.vMoveFile(roolFilePath.vIndexPath(), true);
+                LogFilePath.vMoveFile(rollFilePath.vIndexPath(), true);
             }
             _lastWriteTime = now;
 
