@@ -21,7 +21,7 @@ namespace ValdaZa.Core.Framework
         InvalidCertificate,
         FormatException,
         ExpiredRequest,
-        InavlidCryptoFormat
+        InvalidCryptoFormat
     }
 
     /// <summary>
@@ -181,7 +181,7 @@ namespace ValdaZa.Core.Framework
             }
             catch (Exception)
             {
-                return Fail(type, HttpCryptoFail.InavlidCryptoFormat);
+                return Fail(type, HttpCryptoFail.InvalidCryptoFormat);
             }
         }
     }

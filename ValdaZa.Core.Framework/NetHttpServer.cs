@@ -153,7 +153,6 @@ namespace ValdaZa.Core.Framework
                     state =>
                     {
                         var tmp = (Tuple<NetHttpServer, TCP_NetClient>)state;
-                        var owner = tmp.Item1;
                         var tcp = tmp.Item2;
                         if (!tcp.IsAvailable)
                             tcp.Connect();

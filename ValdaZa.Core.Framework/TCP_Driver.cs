@@ -112,7 +112,7 @@ namespace ValdaZa.Core.Framework
         {
             // Tests only the LoggedIn bit; Open sets it together with Connected after a successful
             // Login.
-            get { return ((int)State & (int)TCP_ConnectionState.LoggedIn) > 0; }
+            get { return (State & TCP_ConnectionState.LoggedIn) > 0; }
         }
         /// <summary>
         /// 서버와의 연결이 SSL 또는 TLS로 보호되는지 여부를 나타내는 값을 반환
@@ -607,16 +607,13 @@ namespace ValdaZa.Core.Framework
         {
             IPHostEntry addresses = GetIPHostEntry(host);
             // Random choice spreads connections across all addresses a name resolves to.
-            var selectedIndex = ECUtil.RandomNext(0, addresses.AddressList.Length); // Random select
-            IPAddress selectedAddress = addresses.AddressList[selectedIndex];
-            return selectedAddress;
+            return addresses.AddressList[ECUtil.RandomNext(0, addresses.AddressList.Length)];
         }
         /// <summary>
         /// 빠른 시간에 연결을 시도
         /// </summary>
         public virtual void Open()
         {
-            //Random
             var hostEndPoints = Settings.HostEndPoints;
             // A random starting point spreads load. The loop then visits each endpoint once in
             // ring order. Example: 3 endpoints with start 2 are visited in the order 2, 0, 1.
@@ -730,8 +727,7 @@ namespace ValdaZa.Core.Framework
             // IsTraceNetworkData is enabled in configuration.
             if (Debugger.IsAttached || Environment.UserInteractive || AppConfig.GetValue<bool>("IsTraceNetworkData", false))
             {
-                string logString = format.vFormat(args);
-                AppConfig.Trace(logString);
+                AppConfig.Trace(format.vFormat(args));
             }
         }
         /// <summary>

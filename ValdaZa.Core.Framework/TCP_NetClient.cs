@@ -73,16 +73,14 @@ namespace ValdaZa.Core.Framework
         {
             if (Debugger.IsAttached || Environment.UserInteractive || AppConfig.GetValue<bool>("IsTraceNetworkEvent", false))
             {
-                string logString = ECUtil.FormatString(format, args);
-                AppConfig.Trace(logString);
+                AppConfig.Trace(ECUtil.FormatString(format, args));
             }
         }
         protected void ErrTrace(string format, params object[] args)
         {
             if (Debugger.IsAttached || Environment.UserInteractive || AppConfig.GetValue<bool>("IsTraceNetworkError", false))
             {
-                string logString = ECUtil.FormatString(format, args);
-                AppConfig.Trace(logString);
+                AppConfig.Trace(ECUtil.FormatString(format, args));
             }
         }
         protected void ErrLog(Exception ex, string format, params object[] args)
@@ -98,8 +96,7 @@ namespace ValdaZa.Core.Framework
             {
                 return;
             }
-            string logString = ECUtil.FormatString(format, args);
-            AppConfig.Log(logString, ex);
+            AppConfig.Log(ECUtil.FormatString(format, args), ex);
         }
         #endregion
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace ValdaZa.Core.Framework
@@ -79,8 +78,8 @@ namespace ValdaZa.Core.Framework
             _oSendQueue = sendQueue ?? new ConcurrentQueue<TCP_NetPacket>();
             _packetPosted = null;
 
-            _isRecvProcessing = 0;  //? - false
-            _isSendProcessing = 0;  //? - false
+            _isRecvProcessing = 0;
+            _isSendProcessing = 0;
         }
 
         /// <summary>
@@ -400,15 +399,14 @@ namespace ValdaZa.Core.Framework
             if (IsAvailable)
             {
                 // * tcp_keepalive 구조.
-                uint dummy = 0;
                 // Three 4-byte unsigned fields in tcp_keepalive order (on/off, idle time,
                 // interval), 12 bytes in all.
-                byte[] inoptValues = new byte[Marshal.SizeOf(dummy) * 3];
+                byte[] inoptValues = new byte[sizeof(uint) * 3];
                 BitConverter.GetBytes((uint)(onOff ? 1 : 0)).CopyTo(inoptValues, 0);
 
                 // * millisecond(1000 = 1 second).
-                BitConverter.GetBytes((uint)KeepAliveTime).CopyTo(inoptValues, Marshal.SizeOf(dummy));
-                BitConverter.GetBytes((uint)KeepAliveInterval).CopyTo(inoptValues, Marshal.SizeOf(dummy) * 2);
+                BitConverter.GetBytes((uint)KeepAliveTime).CopyTo(inoptValues, sizeof(uint));
+                BitConverter.GetBytes((uint)KeepAliveInterval).CopyTo(inoptValues, sizeof(uint) * 2);
 
                 _socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, onOff);
                 _socket.IOControl(IOControlCode.KeepAliveValues, inoptValues, null);

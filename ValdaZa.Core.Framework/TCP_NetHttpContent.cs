@@ -280,8 +280,8 @@ namespace ValdaZa.Core.Framework
                 /// content-type값이 넘어왔는데, charset등의 설정이 된경우 SetContentType()재하기 않으면 500에러발생
                 if (xctcontents.Length == 2)
                 {
-                    var _paramlist = xctcontents[1].Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-                    foreach (var param in _paramlist)
+                    var paramList = xctcontents[1].Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                    foreach (var param in paramList)
                     {
                         var nameValue = param.Split('=');
                         if (nameValue.Length == 2)
@@ -358,7 +358,7 @@ namespace ValdaZa.Core.Framework
                             case HttpCryptoFail.ExpiredRequest:
                                 this.HttpStatus((int)HttpStatusCode.RequestTimeout, "Request has been expired. Try again.");
                                 return false;
-                            case HttpCryptoFail.InavlidCryptoFormat:
+                            case HttpCryptoFail.InvalidCryptoFormat:
                                 this.HttpStatus((int)HttpStatusCode.BadRequest, "Bad request. Invalid Crypto Format");
                                 return false;
                             default:
@@ -414,7 +414,7 @@ namespace ValdaZa.Core.Framework
                             case HttpCryptoFail.ExpiredRequest:
                                 this.HttpStatus((int)HttpStatusCode.RequestTimeout, "Request has been expired. Try again.");
                                 return false;
-                            case HttpCryptoFail.InavlidCryptoFormat:
+                            case HttpCryptoFail.InvalidCryptoFormat:
                                 this.HttpStatus((int)HttpStatusCode.BadRequest, "Bad request. Invalid Crypto Format");
                                 return false;
                             default:
@@ -506,8 +506,7 @@ namespace ValdaZa.Core.Framework
 
         protected override bool OnProcessCommand(TCP_NetPacket packet)
         {
-            var vResult = ProcessCommand(packet);
-            switch (vResult)
+            switch (ProcessCommand(packet))
             {
                 case NET_PROCESS_RESULT.INVALID:
                     AppConfig.Trace(
@@ -711,7 +710,7 @@ namespace ValdaZa.Core.Framework
 
             base.Send(header);
             base.OnNetworkEvent(NET_EVENT_REASON.SEND, ECUtil.FormatString("{0} - {1} {2}, size={3}", this._rawRequestUrl, (int)this.Response.StatusCode, this.Response.ReasonPhrase,
-                (this.Response.Content.Headers.ContentLength).vSafe(0L)));
+                this.Response.Content.Headers.ContentLength.vSafe(0L)));
 
             return true;
         }
@@ -734,15 +733,15 @@ namespace ValdaZa.Core.Framework
 
                 sw.Write(header.Key);
                 sw.Write(": ");
-                using (IEnumerator<string> enumerator2 = header.Value.GetEnumerator())
+                using (IEnumerator<string> values = header.Value.GetEnumerator())
                 {
-                    if (enumerator2.MoveNext())
+                    if (values.MoveNext())
                     {
-                        sw.Write(enumerator2.Current);
-                        while (enumerator2.MoveNext())
+                        sw.Write(values.Current);
+                        while (values.MoveNext())
                         {
                             sw.Write(", ");
-                            sw.Write(enumerator2.Current);
+                            sw.Write(values.Current);
                         }
                     }
                     sw.WriteLine();

@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 namespace ValdaZa.Core.Framework
 {
     /// <summary>
-    /// Repersens special constant NET_BYTE size.
+    /// Represents special constant NET_BYTE size.
     /// </summary>
     public struct TCP_NetByteSize
     {
@@ -148,7 +148,7 @@ namespace ValdaZa.Core.Framework
 
         public static TCP_NetPacket operator <(TCP_NetPacket packet, DateTime value)
         {
-            packet.Write(packet.Type != ENUM_NETPACKET_TYPE.TEXT ? ((object)value).vSafe() : TCP_NetPacket.Escape(((object)value).vSafe()));
+            packet.Write(packet.Type != ENUM_NETPACKET_TYPE.TEXT ? value.vSafe() : TCP_NetPacket.Escape(value.vSafe()));
             return packet;
         }
 
@@ -167,7 +167,7 @@ namespace ValdaZa.Core.Framework
         {
             if (packet.Type == ENUM_NETPACKET_TYPE.TEXT)
             {
-                packet.Write(TCP_NetPacket.Escape((value as object).vSafe()));
+                packet.Write(TCP_NetPacket.Escape(value.vSafe()));
             }
             else
             {
@@ -179,8 +179,7 @@ namespace ValdaZa.Core.Framework
         public static TCP_NetPacket operator <(TCP_NetPacket packet, TCP_NetByteSize value)
         {
             // A size of 1234 writes the token "{1234}".
-            string str = ECUtil.BuildString("{", value.Size, "}");
-            packet.Write(str);
+            packet.Write(ECUtil.BuildString("{", value.Size, "}"));
             return packet;
         }
 

@@ -236,7 +236,6 @@ namespace ValdaZa.Core.Framework
 				TimeScheduler.AddJob(5000, state =>
 				{
 					var data = (Tuple<TCP_NetServer, TCP_NetClient>)state;
-					var server = data.Item1;
 					var client_ = data.Item2;
 					if (!client_.IsAvailable)
 						client_.Connect();

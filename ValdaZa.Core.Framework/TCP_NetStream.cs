@@ -30,7 +30,7 @@ namespace ValdaZa.Core.Framework
 			get
 			{
 				if (!_SwitchCompleted) { _SwitchCompleted = true; SwitchToSecureStream(); }
-        return ((Stream)_sslStream ?? _netStream);
+				return _sslStream ?? _netStream;
 			}
 		}
 

@@ -62,7 +62,7 @@ namespace ValdaZa.Core.Framework
 
         public override TCP_NetPacket Clone()
         {
-            return new TCP_SendPacket((this.Stream as MemoryPoolStream).Clone() as MemoryPoolStream);
+            return new TCP_SendPacket((this.Stream as MemoryPoolStream).Clone());
         }
 
         public override byte[] GetBuffer()

@@ -287,7 +287,7 @@ namespace ValdaZa.Core.Framework
 						Tcp_Net WebSocket - Socket based handshake
 					*/
 
-					// Append pesdo header
+					// Append pseudo header
 					//
 					Headers["Sec-WebSocket-Version"] = "0";
 					return true;
@@ -297,8 +297,8 @@ namespace ValdaZa.Core.Framework
 			}
 			else
 			{
-				var _packet = packet.TrimEnd();
-				if (_packet.vIsEmpty()) return true;
+				var line = packet.TrimEnd();
+				if (line.vIsEmpty()) return true;
 
 				/*
 					/mychat.html HTTP/1.1
@@ -308,7 +308,7 @@ namespace ValdaZa.Core.Framework
 					Origin: http://example.com
 					WebSocket-Protocol: sample
 				*/
-				var pair = _packet.vSplitOnFirst(':');
+				var pair = line.vSplitOnFirst(':');
 				if (pair.Length == 2)
 					Headers.Add(pair[0], pair[1].TrimStart());
 			}
@@ -516,7 +516,7 @@ namespace ValdaZa.Core.Framework
 
 			// Separate the packet ...
 			var packet = readBuffer.TokenString(1, 0xFF);
-			if ((packet != null)) return TCP_NetPacket.Parse(packet);
+			if (packet != null) return TCP_NetPacket.Parse(packet);
 
 			return null;
 		}
@@ -530,8 +530,8 @@ namespace ValdaZa.Core.Framework
 			var array = buffer.GetBuffer();
 			buffer.Position = 2 + length;
 
-			array[0] = (Byte)0x00;
-			array[buffer.Position - 1] = (Byte)0xFF;
+			array[0] = 0x00;
+			array[buffer.Position - 1] = 0xFF;
 
 			Buffer.BlockCopy(bytes, offset, array, 1, length);
 
