@@ -43,24 +43,24 @@ namespace ValdaZa.Core.Remote
         /// Find selects each case-sensitive match, so the color and font set next apply to that
         /// match. A result of -1 ends the search for that word.
         /// </summary>
-        public static void SetColorWords(this RichTextBox box, System.Collections.Generic.List<string> Words, Color color, Font Font)
+        public static void SetColorWords(this RichTextBox box, System.Collections.Generic.List<string> words, Color color, Font font)
         {
-            foreach (string _word in Words)
+            foreach (string word in words)
             {
-                int _pos = 0;
+                int pos = 0;
                 while (true)
                 {
-                    _pos = box.Find(_word, _pos, RichTextBoxFinds.MatchCase);
+                    pos = box.Find(word, pos, RichTextBoxFinds.MatchCase);
 
-                    if (_pos == -1) break;
+                    if (pos == -1) break;
 
                     // Resume just past the match so the next Find does not return the same
                     // position.
-                    _pos += _word.Length;
+                    pos += word.Length;
 
                     //색 변경
                     box.SelectionColor = color;
-                    box.SelectionFont = Font;
+                    box.SelectionFont = font;
                     box.DeselectAll();
                     box.SelectionColor = Color.Black;
                 }

@@ -32,7 +32,7 @@ namespace ValdaZa.Core.Remote
 
         private IContainer components;
         private Panel panel2;
-        private TextBox tbxMessge;
+        private TextBox tbxMessage;
         private ProgressBar pgbar;
         private Button btnFile;
         private ContextMenuStrip contextMenuStrip1;
@@ -59,7 +59,7 @@ namespace ValdaZa.Core.Remote
                 this._localUser = ECRemoteResource.vGetResource("LBL13149");
             }
 
-            #region Resouce Set
+            #region Resource Set
             ECRemoteResource.ReplaceResource(this);
             //Controls
             fileToolStripMenuItem.Text = ECRemoteResource.vGetResource(fileToolStripMenuItem.Tag as string);
@@ -133,7 +133,7 @@ namespace ValdaZa.Core.Remote
             string strMessage;
             if (rPacket.Read(out strMessage) == false) return false;
 
-            //Decript
+            // Decrypt
             WriteMessage(ECFormBase.TextDecrypt(strMessage), Color.Blue, false);
 
             return true;
@@ -190,9 +190,7 @@ namespace ValdaZa.Core.Remote
                 // raw bytes from the driver.
                 this.Client.SendMessage("ReqFileDownload", sendFileStream.Length);
 
-                var x = new TCP_StreamPacket(sendFileStream, -1);
-
-                this.Client.Send(x);
+                this.Client.Send(new TCP_StreamPacket(sendFileStream, -1));
             }
 
             return true;
@@ -322,13 +320,13 @@ namespace ValdaZa.Core.Remote
 
         #region 이벤트 핸들러
         //window 크기 변경 이벤트
-        private void ValdazaP2p_Resize(object sender, EventArgs e)
+        private void ValdazaRemoteMessenger_Resize(object sender, EventArgs e)
         {
         }
         #endregion
 
         #region 메소드
-        private void tbxMessge_KeyDown(object sender, KeyEventArgs e)
+        private void tbxMessage_KeyDown(object sender, KeyEventArgs e)
         {
             // Enter sends the text and clears the box. The key is suppressed so the multiline box
             // gets no newline.
@@ -342,7 +340,7 @@ namespace ValdaZa.Core.Remote
                 else
                 {
                     btnSend_Click(sender, e);
-                    tbxMessge.Text = "";
+                    tbxMessage.Text = "";
                 }
                 e.SuppressKeyPress = true;
             }
@@ -354,26 +352,26 @@ namespace ValdaZa.Core.Remote
         /// </summary>
         private void btnSend_Click(object sender, EventArgs e)
         {
-            if (tbxMessge.Text != "")
+            if (tbxMessage.Text != "")
             {
-                this.Client.SendMessage("CHAT", TextEncrypt(tbxMessge.Text));
-                WriteMessage(tbxMessge.Text, Color.Black, true);
+                this.Client.SendMessage("CHAT", TextEncrypt(tbxMessage.Text));
+                WriteMessage(tbxMessage.Text, Color.Black, true);
             }
         }
-        private void WriteMessage(string Msg, Color c, bool isSender)
+        private void WriteMessage(string message, Color color, bool isSender)
         {
             // Packet handlers call this off the UI thread. BeginInvoke queues the call, so the
             // bubble appears after this returns.
-            if (this.InvokeRequired) { this.BeginInvoke(new MethodInvoker(() => this.WriteMessage(Msg, c, isSender))); return; }
+            if (this.InvokeRequired) { this.BeginInvoke(new MethodInvoker(() => this.WriteMessage(message, color, isSender))); return; }
 
-            MessageControl.BubblePositionEnum b;
+            MessageControl.BubblePositionEnum position;
 
             if (isSender)
-                b = MessageControl.BubblePositionEnum.Right;
+                position = MessageControl.BubblePositionEnum.Right;
             else
-                b = MessageControl.BubblePositionEnum.Left;
+                position = MessageControl.BubblePositionEnum.Left;
 
-            MessageControl.Add(Msg, b);
+            MessageControl.Add(message, position);
 
             // Scroll to the newest message.
             this.MessageControl.VerticalScroll.Value = this.MessageControl.VerticalScroll.Maximum;
@@ -383,17 +381,17 @@ namespace ValdaZa.Core.Remote
         {
             try
             {
-                SaveFileDialog Sf = new SaveFileDialog();
-                Sf.CreatePrompt = true;
-                Sf.OverwritePrompt = true;
-                Sf.DefaultExt = "*.txt";
-                Sf.Filter = "Text File|*.txt";
+                SaveFileDialog dialog = new SaveFileDialog();
+                dialog.CreatePrompt = true;
+                dialog.OverwritePrompt = true;
+                dialog.DefaultExt = "*.txt";
+                dialog.Filter = "Text File|*.txt";
 
-                if (Sf.ShowDialog() == DialogResult.OK)
+                if (dialog.ShowDialog() == DialogResult.OK)
                 {
-                    // Bubbles whose position value is 0 are prefixed "<< ", and all others get ">>
-                    // ", one line per message.
-                    File.WriteAllLines(Sf.FileName, MessageControl.Messages.vSelect(x => ((int)x.BubblePosition == 0 ? "<< " + x.Text : ">> " + x.Text)));
+                    // Left bubbles (the other side's) are prefixed "<< ", and all others get ">> ",
+                    // one line per message.
+                    File.WriteAllLines(dialog.FileName, MessageControl.Messages.vSelect(x => (x.BubblePosition == MessageControl.BubblePositionEnum.Left ? "<< " + x.Text : ">> " + x.Text)));
                 }
             }
             catch (Exception)
@@ -432,7 +430,7 @@ namespace ValdaZa.Core.Remote
         {
         }
 
-        private void tbxMessge_DragEnter(object sender, DragEventArgs e)
+        private void tbxMessage_DragEnter(object sender, DragEventArgs e)
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
                 e.Effect = DragDropEffects.All;
@@ -440,15 +438,15 @@ namespace ValdaZa.Core.Remote
                 e.Effect = DragDropEffects.None;
         }
 
-        private void tbxMessge_DragDrop(object sender, DragEventArgs e)
+        private void tbxMessage_DragDrop(object sender, DragEventArgs e)
         {
             // Each dropped file opens a stream, queued until its offer is answered, and sends its
             // full path as an offer.
-            var x = e.Data.GetData(DataFormats.FileDrop) as string[];
+            var files = e.Data.GetData(DataFormats.FileDrop) as string[];
 
-            if (x != null)
+            if (files != null)
             {
-                foreach (string file in x)
+                foreach (string file in files)
                 {
                     _sendFileStreams.Enqueue(new System.IO.FileStream(file, FileMode.Open, FileAccess.Read));
                     this.Client.SendMessage("ReqFileSend", file);
@@ -499,7 +497,7 @@ namespace ValdaZa.Core.Remote
         {
             this.components = new System.ComponentModel.Container();
             this.panel2 = new System.Windows.Forms.Panel();
-            this.tbxMessge = new System.Windows.Forms.TextBox();
+            this.tbxMessage = new System.Windows.Forms.TextBox();
             this.btnFile = new System.Windows.Forms.Button();
             this.contextMenuStrip1 = new System.Windows.Forms.ContextMenuStrip(this.components);
             this.fileToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
@@ -512,7 +510,7 @@ namespace ValdaZa.Core.Remote
             // 
             // panel2
             // 
-            this.panel2.Controls.Add(this.tbxMessge);
+            this.panel2.Controls.Add(this.tbxMessage);
             this.panel2.Controls.Add(this.btnFile);
             this.panel2.Dock = System.Windows.Forms.DockStyle.Bottom;
             this.panel2.Location = new System.Drawing.Point(0, 502);
@@ -520,18 +518,18 @@ namespace ValdaZa.Core.Remote
             this.panel2.Size = new System.Drawing.Size(494, 49);
             this.panel2.TabIndex = 2;
             // 
-            // tbxMessge
+            // tbxMessage
             // 
-            this.tbxMessge.AllowDrop = true;
-            this.tbxMessge.Dock = System.Windows.Forms.DockStyle.Fill;
-            this.tbxMessge.Location = new System.Drawing.Point(56, 0);
-            this.tbxMessge.Multiline = true;
-            this.tbxMessge.Name = "tbxMessge";
-            this.tbxMessge.Size = new System.Drawing.Size(438, 49);
-            this.tbxMessge.TabIndex = 1;
-            this.tbxMessge.DragDrop += new System.Windows.Forms.DragEventHandler(this.tbxMessge_DragDrop);
-            this.tbxMessge.DragEnter += new System.Windows.Forms.DragEventHandler(this.tbxMessge_DragEnter);
-            this.tbxMessge.KeyDown += new System.Windows.Forms.KeyEventHandler(this.tbxMessge_KeyDown);
+            this.tbxMessage.AllowDrop = true;
+            this.tbxMessage.Dock = System.Windows.Forms.DockStyle.Fill;
+            this.tbxMessage.Location = new System.Drawing.Point(56, 0);
+            this.tbxMessage.Multiline = true;
+            this.tbxMessage.Name = "tbxMessage";
+            this.tbxMessage.Size = new System.Drawing.Size(438, 49);
+            this.tbxMessage.TabIndex = 1;
+            this.tbxMessage.DragDrop += new System.Windows.Forms.DragEventHandler(this.tbxMessage_DragDrop);
+            this.tbxMessage.DragEnter += new System.Windows.Forms.DragEventHandler(this.tbxMessage_DragEnter);
+            this.tbxMessage.KeyDown += new System.Windows.Forms.KeyEventHandler(this.tbxMessage_KeyDown);
             // 
             // btnFile
             // 
@@ -618,7 +616,7 @@ namespace ValdaZa.Core.Remote
             this.TopMost = true;
             this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.ValdazaRemoteMessenger_FormClosed);
             this.Load += new System.EventHandler(this.ValdazaRemoteMessenger_Load);
-            this.Resize += new System.EventHandler(this.ValdazaP2p_Resize);
+            this.Resize += new System.EventHandler(this.ValdazaRemoteMessenger_Resize);
             this.panel2.ResumeLayout(false);
             this.panel2.PerformLayout();
             this.contextMenuStrip1.ResumeLayout(false);

@@ -93,15 +93,15 @@ namespace ValdaZa.Core.Tests
         {
             Ui.Run(() =>
             {
-                var box = Ui.Field<TextBox>(window, "tbxMessge");
+                var box = Ui.Field<TextBox>(window, "tbxMessage");
                 box.Text = text;
-                Ui.Call(window, "tbxMessge_KeyDown", box, new KeyEventArgs(keys));
+                Ui.Call(window, "tbxMessage_KeyDown", box, new KeyEventArgs(keys));
             });
         }
 
         private static void Drop(ValdazaRemoteMessenger window, params string[] paths)
         {
-            Ui.Run(() => Ui.Call(window, "tbxMessge_DragDrop", Ui.Field<TextBox>(window, "tbxMessge"),
+            Ui.Run(() => Ui.Call(window, "tbxMessage_DragDrop", Ui.Field<TextBox>(window, "tbxMessage"),
                 new DragEventArgs(new DataObject(DataFormats.FileDrop, paths), 0, 0, 0, DragDropEffects.All, DragDropEffects.All)));
         }
 
@@ -160,7 +160,7 @@ namespace ValdaZa.Core.Tests
                 Expect(_customer, MessageControl.BubblePositionEnum.Right, "hello, how {are} you?");
                 Assert.Single(Messages(_customer));
                 Assert.Single(Messages(_consultant));
-                Assert.Equal("", Ui.Run(() => Ui.Field<TextBox>(_customer, "tbxMessge").Text));
+                Assert.Equal("", Ui.Run(() => Ui.Field<TextBox>(_customer, "tbxMessage").Text));
 
                 var line = reader.ReadLine();
                 Assert.StartsWith("CHAT ", line);
