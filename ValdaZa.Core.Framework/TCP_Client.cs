@@ -217,7 +217,7 @@ namespace ValdaZa.Core.Framework
         public void Login(string strUserID, string strPasswd)
         {
             if (this.Driver == null)
-                throw new SocketException(10057);
+                throw new SocketException((int)SocketError.NotConnected);
 
             if (!this.Driver.IsLoggedIn)
                 this.Driver.Login(strUserID, strPasswd);

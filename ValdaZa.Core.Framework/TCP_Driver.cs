@@ -408,9 +408,9 @@ namespace ValdaZa.Core.Framework
             try
             {
                 NetStream.Write(data, offset, count);
-                // Every request is terminated with the 2-byte CRLF and flushed. The result is
+                // Every request is terminated with CRLF and flushed. The result is
                 // always 1, because failures are thrown.
-                NetStream.Write(TCP_Client.CRLF, 0, 2);
+                NetStream.Write(TCP_Client.CRLF, 0, TCP_Client.CRLF.Length);
                 NetStream.Flush();
                 nResult = 1;
             }
@@ -638,7 +638,7 @@ namespace ValdaZa.Core.Framework
             }
 
             // Reached when the list is empty or every endpoint was skipped or failed.
-            throw new SocketException(10065);
+            throw new SocketException((int)SocketError.HostUnreachable);
         }
         public virtual void Open(TCP_EndPoint endPoint)
         {
@@ -649,7 +649,7 @@ namespace ValdaZa.Core.Framework
                 IAsyncResult ar = socket.BeginConnect(endPoint, null, null);
                 // ConnectionTimeout is in seconds and is converted to milliseconds here.
                 if (!ar.AsyncWaitHandle.WaitOne(Settings.ConnectionTimeout * 1000, true))
-                    throw new SocketException(10060); // 연결 시간이 초과되었습니다.
+                    throw new SocketException((int)SocketError.TimedOut); // 연결 시간이 초과되었습니다.
 
                 socket.EndConnect(ar);
                 // CommandTimeout, also in seconds, bounds each blocking send and receive.

@@ -233,7 +233,7 @@ namespace ValdaZa.Core.Framework
                     {
                         string url = arr[1];
                         if (!url.StartsWith("http"))
-                            url = ("{0}://{1}{2}").vFormat(this.IsSecured ? Uri.UriSchemeHttps : Uri.UriSchemeHttp, this.Driver.GetLocalEndpoint(80, 443), url);
+                            url = "{0}://{1}{2}".vFormat(this.IsSecured ? Uri.UriSchemeHttps : Uri.UriSchemeHttp, this.Driver.GetLocalEndpoint(80, 443), url);
 
                         _request = new HttpRequestMessage(new HttpMethod(arr[0]), new Uri(url));
                         this._requestStream = new PartialMergeStream(b, this.Driver.Stream);

@@ -58,9 +58,9 @@ namespace ValdaZa.Core.Framework
 				// Once a Draft-76 request's headers are read, only its 8 challenge bytes are awaited.
 				var awaitingChallenge = _Request.Protocol == ENUM_WEBSOCKET_PROTOCOL.Hybi00;
 				var packet = awaitingChallenge ? null : readBuffer.TokenString((Byte)0x0A);
-				if ((packet.vIsEmpty()) && !awaitingChallenge) return null;
+				if (packet.vIsEmpty() && !awaitingChallenge) return null;
 
-				if ((_Request.ParseRequest(readBuffer, packet)))
+				if (_Request.ParseRequest(readBuffer, packet))
 				{
 					var handler = _Request.CreateHandler(this);
 					if (!handler.OpenHandshake(_Request))
